@@ -383,7 +383,7 @@ namespace HospitalPayslipSender
 
                 foreach (BatchSlipEntry e in _currentBatch.Entries)
                 {
-                    string pBranch = PayslipEngine.ResolveStaffBranch(e.Payslip, _master, _config);
+                    string pBranch = JsonStore.ResolveBranchForRecord(e.Payslip, _master, _config);
                     // Branch matching ignores case, since the resolved branch and the dropdown
                     // text may differ only in case.
                     if (!string.IsNullOrEmpty(locFilter) && !string.Equals(pBranch, locFilter, StringComparison.OrdinalIgnoreCase)) continue;
@@ -525,13 +525,6 @@ namespace HospitalPayslipSender
         }
 
         // --- ROTATING MULTI-SENDER POOL ENGINE ---
-
-        private class RuntimeSenderSlot
-        {
-            public SenderAccountConfig Account;
-            public string PlainPassword;
-            public bool Exhausted;
-        }
 
         private List<RuntimeSenderSlot> BuildReadySenderPool(bool requireRemainingQuota)
         {

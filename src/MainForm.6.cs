@@ -90,7 +90,7 @@ namespace HospitalPayslipSender {
 
                 foreach (BatchSlipEntry e in _currentBatch.Entries) {
                     if (!string.IsNullOrEmpty(locFilter)) {
-                        string empBranch = PayslipEngine.ResolveStaffBranch(e.Payslip, _master, _config);
+                        string empBranch = JsonStore.ResolveBranchForRecord(e.Payslip, _master, _config);
                         if (!string.Equals(empBranch, locFilter, StringComparison.OrdinalIgnoreCase)) continue;
                     }
                     if (!string.IsNullOrEmpty(deductFilter)) {

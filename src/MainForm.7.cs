@@ -529,7 +529,7 @@ namespace HospitalPayslipSender
                 }
             }
 
-            string branch = PayslipEngine.ResolveStaffBranch(e.Payslip, _master, _config);
+            string branch = JsonStore.ResolveBranchForRecord(e.Payslip, _master, _config);
             string dispCurrency = _config.GetDisplayCurrency();
             // Name and designation come from the payslip and fall back to the directory contact
             // when empty.
