@@ -190,6 +190,8 @@ namespace HospitalPayslipSender
         public List<MoneyItem> Earnings { get; set; }
         public List<MoneyItem> PostSub { get; set; }
         public List<MoneyItem> Deductions { get; set; }
+        /// <summary>Deduction lines printed after TOT.DEDUCTION: shown on the slip, not counted in it.</summary>
+        public List<MoneyItem> MemoItems { get; set; }
         public decimal GrossPay { get; set; }
         public decimal TotDeduction { get; set; }
         public decimal NetPay { get; set; }
@@ -206,6 +208,7 @@ namespace HospitalPayslipSender
             Earnings = new List<MoneyItem>();
             PostSub = new List<MoneyItem>();
             Deductions = new List<MoneyItem>();
+            MemoItems = new List<MoneyItem>();
             Errors = new List<string>();
             Warnings = new List<string>();
         }
