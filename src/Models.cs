@@ -95,14 +95,36 @@ namespace HospitalPayslipSender
             LastVerifiedAt = p.LastVerifiedAt;
         }
 
+        /// <summary>
+        /// Valid while a licence key is stored, its status is "active" and its expiry lies ahead.
+        /// state is "ACTIVE", "NOT REGISTERED", "NO EXPIRY DATE", "EXPIRED" or the stored status in
+        /// capitals; daysLeft counts part days as whole ones and is 0 once expired.
+        /// </summary>
         public bool IsLicenseValid(out string state, out int daysLeft)
         {
-            throw new NotImplementedException();
+            daysLeft = 0;
+            if (String.IsNullOrWhiteSpace(LicenseKey)) { state = "NOT REGISTERED"; return false; }
+            DateTime expiry;
+            if (!DateTime.TryParse(LicenseExpiresAt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out expiry)) { state = "NO EXPIRY DATE"; return false; }
+            daysLeft = Math.Max(0, (int)Math.Ceiling((expiry - DateTime.Now).TotalDays));
+            string status = (LicenseStatus ?? "").Trim();
+            if (!String.Equals(status, "active", StringComparison.OrdinalIgnoreCase)) { state = status.Length == 0 ? "INACTIVE" : status.ToUpperInvariant(); return false; }
+            if (expiry <= DateTime.Now) { state = "EXPIRED"; return false; }
+            state = "ACTIVE";
+            return true;
         }
 
+        /// <summary>Email sending needs a valid licence; reason tells why it is locked (blank when not).</summary>
         public bool CanSendEmails(out string reason)
         {
-            throw new NotImplementedException();
+            string state; int daysLeft;
+            reason = "";
+            if (IsLicenseValid(out state, out daysLeft)) return true;
+            if (state == "NOT REGISTERED") reason = "No license is registered on this installation. Email sending is locked.";
+            else if (state == "NO EXPIRY DATE") reason = "The stored license has no valid expiry date. Email sending is locked.";
+            else if (state == "EXPIRED") reason = "The license expired on " + LicenseExpiresAt + ". Email sending is locked.";
+            else reason = "License status is " + state + ". Email sending is locked.";
+            return false;
         }
     }
 
@@ -192,6 +214,8 @@ namespace HospitalPayslipSender
         public List<MoneyItem> Deductions { get; set; }
         /// <summary>Deduction lines printed after TOT.DEDUCTION: shown on the slip, not counted in it.</summary>
         public List<MoneyItem> MemoItems { get; set; }
+        /// <summary>The SUB TOTAL line (the earnings sum when the slip prints none).</summary>
+        public decimal SubTotal { get; set; }
         public decimal GrossPay { get; set; }
         public decimal TotDeduction { get; set; }
         public decimal NetPay { get; set; }
