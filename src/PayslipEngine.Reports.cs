@@ -11,8 +11,6 @@ namespace HospitalPayslipSender
     /// <summary>Variance audit, deduction schedules, annual / monthly branch reports and the salary certificate.</summary>
     public static partial class PayslipEngine
     {
-        private static readonly string[] ReportMonthNames = { "JANUARY", "FEBRUARY", "MARCH", "APRIL", "MAY", "JUNE", "JULY", "AUGUST", "SEPTEMBER", "OCTOBER", "NOVEMBER", "DECEMBER" };
-
         // Printed on the certificate and on every printable report, like the fixed helpdesk lines
         // of the main window.
         private const string ReportContactLine = "Payroll Office / Helpdesk: 011 5550100";
@@ -109,14 +107,14 @@ namespace HospitalPayslipSender
         public static void ExportVarianceAuditCsv(List<VarianceAuditRow> rows, string currLabel, string prevLabel, string path)
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(ReportCsvLine("VARIANCE & AUDIT REPORT"));
-            sb.AppendLine(ReportCsvLine("Current Period", currLabel));
-            sb.AppendLine(ReportCsvLine("Compared With", prevLabel));
+            sb.AppendLine(CsvRow("VARIANCE & AUDIT REPORT"));
+            sb.AppendLine(CsvRow("Current Period", currLabel));
+            sb.AppendLine(CsvRow("Compared With", prevLabel));
             sb.AppendLine();
-            sb.AppendLine(ReportCsvLine("Severity", "Category", "Emp No", "Name", "Branch", "Prev Net", "Curr Net", "Diff", "Change %", "Details"));
+            sb.AppendLine(CsvRow("Severity", "Category", "Emp No", "Name", "Branch", "Prev Net", "Curr Net", "Diff", "Change %", "Details"));
             foreach (VarianceAuditRow r in rows)
             {
-                sb.AppendLine(ReportCsvLine(r.Severity, r.Category, r.EmpNo, r.Name, r.Branch, FmtMoney(r.PrevNetPay), FmtMoney(r.CurrNetPay),
+                sb.AppendLine(CsvRow(r.Severity, r.Category, r.EmpNo, r.Name, r.Branch, FmtMoney(r.PrevNetPay), FmtMoney(r.CurrNetPay),
                     FmtMoney(r.NetDiff), r.ChangePercent.ToString("0.0", CultureInfo.InvariantCulture), r.Details));
             }
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
@@ -156,7 +154,7 @@ namespace HospitalPayslipSender
                     Name = !String.IsNullOrWhiteSpace(r.Name) ? r.Name : (sc != null ? sc.Name ?? "" : ""),
                     Branch = branch,
                     Nic = sc != null ? sc.Nic ?? "" : "",
-                    Basic = ReportBasic(r)
+                    Basic = GetBasic(r)
                 };
                 AddScheduleRows(r.Deductions, false, template, byLabel, heads);
                 AddScheduleRows(r.MemoItems, true, template, byMemoLabel, memos);
@@ -197,26 +195,20 @@ namespace HospitalPayslipSender
             }
         }
 
-        /// <summary>Sum of the earnings lines labelled BASIC (any case).</summary>
-        private static decimal ReportBasic(PayslipRecord r)
-        {
-            return r.Earnings.Where(m => m != null && String.Equals((m.Label ?? "").Trim(), "BASIC", StringComparison.OrdinalIgnoreCase)).Sum(m => m.Amount);
-        }
-
         public static void ExportDeductionScheduleCsv(DeductionScheduleSummary sch, string period, string path)
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(ReportCsvLine("DEDUCTION SCHEDULE", sch.DeductionName + (sch.IsMemoItem ? " (memo, not in TOT.DEDUCTION)" : "")));
-            sb.AppendLine(ReportCsvLine("Period", period));
+            sb.AppendLine(CsvRow("DEDUCTION SCHEDULE", sch.DeductionName + (sch.IsMemoItem ? " (memo, not in TOT.DEDUCTION)" : "")));
+            sb.AppendLine(CsvRow("Period", period));
             sb.AppendLine();
-            sb.AppendLine(ReportCsvLine("No", "Emp No", "Name", "Branch", "NIC", "Basic", "Amount"));
+            sb.AppendLine(CsvRow("No", "Emp No", "Name", "Branch", "NIC", "Basic", "Amount"));
             int n = 0;
             foreach (DeductionScheduleRow r in sch.Rows)
             {
                 n++;
-                sb.AppendLine(ReportCsvLine(n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Branch, r.Nic, FmtMoney(r.Basic), FmtMoney(r.Amount)));
+                sb.AppendLine(CsvRow(n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Branch, r.Nic, FmtMoney(r.Basic), FmtMoney(r.Amount)));
             }
-            sb.AppendLine(ReportCsvLine("TOTAL", sch.StaffCount + " staff", "", "", "", "", FmtMoney(sch.TotalAmount)));
+            sb.AppendLine(CsvRow("TOTAL", sch.StaffCount + " staff", "", "", "", "", FmtMoney(sch.TotalAmount)));
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
         }
 
@@ -224,17 +216,17 @@ namespace HospitalPayslipSender
         public static void ExportAllDeductionsSummaryCsv(List<DeductionScheduleSummary> list, string period, string path)
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(ReportCsvLine("DEDUCTIONS SUMMARY"));
-            sb.AppendLine(ReportCsvLine("Period", period));
+            sb.AppendLine(CsvRow("DEDUCTIONS SUMMARY"));
+            sb.AppendLine(CsvRow("Period", period));
             sb.AppendLine();
-            sb.AppendLine(ReportCsvLine("Deduction Head", "Type", "Staff", "Total Amount"));
+            sb.AppendLine(CsvRow("Deduction Head", "Type", "Staff", "Total Amount"));
             decimal total = 0m;
             foreach (DeductionScheduleSummary s in list)
             {
-                sb.AppendLine(ReportCsvLine(s.DeductionName, s.IsMemoItem ? "Memo (not counted)" : "Deduction", s.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(s.TotalAmount)));
+                sb.AppendLine(CsvRow(s.DeductionName, s.IsMemoItem ? "Memo (not counted)" : "Deduction", s.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(s.TotalAmount)));
                 if (!s.IsMemoItem) total += s.TotalAmount;
             }
-            sb.AppendLine(ReportCsvLine("TOTAL DEDUCTIONS", "", "", FmtMoney(total)));
+            sb.AppendLine(CsvRow("TOTAL DEDUCTIONS", "", "", FmtMoney(total)));
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
         }
 
@@ -245,7 +237,7 @@ namespace HospitalPayslipSender
             ReportMeta(sb, "Period", period, "Branch", String.IsNullOrWhiteSpace(branchFilter) ? "All Branches" : branchFilter,
                 "Type", sch.IsMemoItem ? "Memo item (not counted in TOT.DEDUCTION)" : "Deduction", "Date", date);
             sb.Append("<table><tr><th>No</th><th>Emp No</th><th>Name</th><th>Branch</th><th>NIC</th><th class='n'>Basic</th><th class='n'>Amount (")
-              .Append(ReportEncode(cfg.GetDisplayCurrency())).Append(")</th></tr>");
+              .Append(H(cfg.GetDisplayCurrency())).Append(")</th></tr>");
             int n = 0;
             foreach (DeductionScheduleRow r in sch.Rows)
             {
@@ -318,45 +310,36 @@ namespace HospitalPayslipSender
             return rep;
         }
 
-        /// <summary>"OCTOBER 2026" (or "Oct-2026") -> 2026, 10. A month is known by its first three letters.</summary>
+        /// <summary>Year and month of a label such as "OCTOBER 2026" (read by PeriodSortKey).</summary>
         internal static bool TryParseReportPeriod(string label, out int year, out int month)
         {
-            year = 0;
-            month = 0;
-            foreach (string tok in (label ?? "").ToUpperInvariant().Split(new[] { ' ', '-', '/', ',', '.' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int n;
-                if (tok.Length == 4 && Int32.TryParse(tok, NumberStyles.None, CultureInfo.InvariantCulture, out n)) year = n;
-                else if (tok.Length >= 3 && month == 0)
-                {
-                    int idx = Array.FindIndex(ReportMonthNames, x => x.StartsWith(tok.Substring(0, 3), StringComparison.Ordinal));
-                    if (idx >= 0) month = idx + 1;
-                }
-            }
-            return year > 0 && month > 0;
+            int key = PeriodSortKey(label);
+            year = (key - 1) / 12;
+            month = (key - 1) % 12 + 1;
+            return key > 0;
         }
 
         public static void ExportAnnualReportCsv(AnnualReportSummary report, string path)
         {
             bool ded = !String.IsNullOrWhiteSpace(report.DeductionFilter);
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(ReportCsvLine("ANNUAL REPORT SUMMARY", report.Year.ToString(CultureInfo.InvariantCulture)));
-            sb.AppendLine(ReportCsvLine("Branch", String.IsNullOrWhiteSpace(report.BranchFilter) ? "All Branches" : report.BranchFilter));
-            if (ded) sb.AppendLine(ReportCsvLine("Deduction", report.DeductionFilter));
-            sb.AppendLine(ReportCsvLine("Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture)));
+            sb.AppendLine(CsvRow("ANNUAL REPORT SUMMARY", report.Year.ToString(CultureInfo.InvariantCulture)));
+            sb.AppendLine(CsvRow("Branch", String.IsNullOrWhiteSpace(report.BranchFilter) ? "All Branches" : report.BranchFilter));
+            if (ded) sb.AppendLine(CsvRow("Deduction", report.DeductionFilter));
+            sb.AppendLine(CsvRow("Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine();
-            sb.AppendLine(ReportCsvLine(ded ? new[] { "Month", "Staff", "Gross", "Deductions", "Net", report.DeductionFilter } : new[] { "Month", "Staff", "Gross", "Deductions", "Net" }));
+            sb.AppendLine(CsvRow(ded ? new[] { "Month", "Staff", "Gross", "Deductions", "Net", report.DeductionFilter } : new[] { "Month", "Staff", "Gross", "Deductions", "Net" }));
             foreach (AnnualMonthSummary m in report.Months)
             {
-                sb.AppendLine(ReportCsvLine(WithOptional(ded, FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, m.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(m.TotalGross), FmtMoney(m.TotalDeductions), FmtMoney(m.TotalNet))));
+                sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, m.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(m.TotalGross), FmtMoney(m.TotalDeductions), FmtMoney(m.TotalNet))));
             }
-            sb.AppendLine(ReportCsvLine(WithOptional(ded, FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", FmtMoney(report.TotalGross), FmtMoney(report.TotalDeductions), FmtMoney(report.TotalNet))));
+            sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", FmtMoney(report.TotalGross), FmtMoney(report.TotalDeductions), FmtMoney(report.TotalNet))));
             sb.AppendLine();
-            sb.AppendLine(ReportCsvLine("BRANCH TOTALS"));
-            sb.AppendLine(ReportCsvLine(ded ? new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid", report.DeductionFilter } : new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid" }));
+            sb.AppendLine(CsvRow("BRANCH TOTALS"));
+            sb.AppendLine(CsvRow(ded ? new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid", report.DeductionFilter } : new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid" }));
             foreach (BranchSalarySummary b in report.Branches)
             {
-                sb.AppendLine(ReportCsvLine(WithOptional(ded, FmtMoney(b.SelectedDeductionAmount), b.BranchName, b.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(b.TotalBasic), FmtMoney(b.TotalGross), FmtMoney(b.TotalDeductions), FmtMoney(b.TotalNet), FmtMoney(b.TotalPaid))));
+                sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(b.SelectedDeductionAmount), b.BranchName, b.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(b.TotalBasic), FmtMoney(b.TotalGross), FmtMoney(b.TotalDeductions), FmtMoney(b.TotalNet), FmtMoney(b.TotalPaid))));
             }
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
         }
@@ -376,7 +359,7 @@ namespace HospitalPayslipSender
                 "Deduction", ded ? report.DeductionFilter : "-", "Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture), "Currency", cfg.GetDisplayCurrency(), "Date", date);
 
             sb.Append("<h2>Month by Month</h2><table><tr><th>Month</th><th class='n'>Staff</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th>");
-            if (ded) sb.Append("<th class='n'>").Append(ReportEncode(report.DeductionFilter)).Append("</th>");
+            if (ded) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
             sb.Append("</tr>");
             foreach (AnnualMonthSummary m in report.Months)
             {
@@ -386,7 +369,7 @@ namespace HospitalPayslipSender
             sb.Append("</table>");
 
             sb.Append("<h2>Branch Totals for the Year</h2><table><tr><th>Branch</th><th class='n'>Payslips</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th><th class='n'>Paid</th>");
-            if (ded) sb.Append("<th class='n'>").Append(ReportEncode(report.DeductionFilter)).Append("</th>");
+            if (ded) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
             sb.Append("</tr>");
             foreach (BranchSalarySummary b in report.Branches)
             {
@@ -415,13 +398,13 @@ namespace HospitalPayslipSender
                 "Batch", batch.BatchId, "Currency", cfg.GetDisplayCurrency(), "Date", date);
 
             sb.Append("<h2>Branch Totals</h2><table><tr><th>Branch</th><th class='n'>Staff</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th><th class='n'>Paid</th>");
-            if (ded) sb.Append("<th class='n'>").Append(ReportEncode(df)).Append("</th>");
+            if (ded) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
             sb.Append("</tr>");
             foreach (BranchSalarySummary s in sums)
             {
                 BranchDefinition def = FindBranchByName(cfg, s.BranchName);
-                string name = "<b>" + ReportEncode(s.BranchName) + "</b>";
-                if (def != null && !String.IsNullOrWhiteSpace(def.Details)) name += "<div class='det'>" + ReportEncode(def.Details) + "</div>";
+                string name = "<b>" + H(s.BranchName) + "</b>";
+                if (def != null && !String.IsNullOrWhiteSpace(def.Details)) name += "<div class='det'>" + H(def.Details) + "</div>";
                 ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(s.SelectedDeductionAmount), "\u0001" + name, "#" + s.StaffCount, "#" + FmtMoney(s.TotalBasic), "#" + FmtMoney(s.TotalGross), "#" + FmtMoney(s.TotalDeductions), "#" + FmtMoney(s.TotalNet), "#" + FmtMoney(s.TotalPaid)));
             }
             ReportRow(sb, true, WithOptional(ded, "#" + FmtMoney(sums.Sum(x => x.SelectedDeductionAmount)), "TOTAL", "#" + sums.Sum(x => x.StaffCount),
@@ -433,9 +416,9 @@ namespace HospitalPayslipSender
             {
                 foreach (BranchSalarySummary s in sums)
                 {
-                    sb.Append("<h2>Staff - ").Append(ReportEncode(s.BranchName)).Append("</h2>");
+                    sb.Append("<h2>Staff - ").Append(H(s.BranchName)).Append("</h2>");
                     sb.Append("<table><tr><th>No</th><th>Emp No</th><th>Name</th><th>Designation</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th>");
-                    if (ded) sb.Append("<th class='n'>").Append(ReportEncode(df)).Append("</th>");
+                    if (ded) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
                     sb.Append("</tr>");
                     int n = 0;
                     foreach (BatchSlipEntry e in batch.Entries)
@@ -446,7 +429,7 @@ namespace HospitalPayslipSender
                         if (ded && amt == 0m) continue;
                         n++;
                         ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(amt), n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Designation,
-                            "#" + FmtMoney(ReportBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay)));
+                            "#" + FmtMoney(GetBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay)));
                     }
                     sb.Append("</table>");
                 }
@@ -483,57 +466,42 @@ namespace HospitalPayslipSender
 
             StringBuilder sb = new StringBuilder();
             ReportPageStart(sb, cfg, companyLogoPath, "OFFICIAL SALARY CERTIFICATE");
-            sb.Append("<table class='plain'><tr><td>Ref No: <b>").Append(ReportEncode(refNo)).Append("</b></td><td style='text-align:right'>Date: <b>")
-              .Append(ReportEncode(issueDate)).Append("</b></td></tr></table>");
-            sb.Append("<p>To: <b>").Append(ReportEncode(String.IsNullOrWhiteSpace(addressedTo) ? "Whom It May Concern" : addressedTo)).Append("</b></p>");
+            sb.Append("<table class='plain'><tr><td>Ref No: <b>").Append(H(refNo)).Append("</b></td><td style='text-align:right'>Date: <b>")
+              .Append(H(issueDate)).Append("</b></td></tr></table>");
+            sb.Append("<p>To: <b>").Append(H(String.IsNullOrWhiteSpace(addressedTo) ? "Whom It May Concern" : addressedTo)).Append("</b></p>");
             if (!String.IsNullOrWhiteSpace(photoPath) && File.Exists(photoPath))
             {
                 sb.Append("<img class='photo' src='").Append(ReportImageUri(File.ReadAllBytes(photoPath), photoPath)).Append("' alt='Photo'>");
             }
-            sb.Append("<p>This is to certify that <b>").Append(ReportEncode(sc.Name)).Append("</b> (Emp No: <b>").Append(ReportEncode(sc.EmpNo)).Append("</b>");
-            if (!String.IsNullOrWhiteSpace(sc.Nic)) sb.Append(", NIC: <b>").Append(ReportEncode(sc.Nic)).Append("</b>");
+            sb.Append("<p>This is to certify that <b>").Append(H(sc.Name)).Append("</b> (Emp No: <b>").Append(H(sc.EmpNo)).Append("</b>");
+            if (!String.IsNullOrWhiteSpace(sc.Nic)) sb.Append(", NIC: <b>").Append(H(sc.Nic)).Append("</b>");
             sb.Append(")");
-            if (!String.IsNullOrWhiteSpace(designation)) sb.Append(", ").Append(ReportEncode(designation)).Append(",");
-            sb.Append(" is employed at ").Append(ReportEncode(cfg.GetDisplayCompanyName())).Append(" (").Append(ReportEncode(JsonStore.ResolveBranchForStaff(sc, cfg)))
+            if (!String.IsNullOrWhiteSpace(designation)) sb.Append(", ").Append(H(designation)).Append(",");
+            sb.Append(" is employed at ").Append(H(cfg.GetDisplayCompanyName())).Append(" (").Append(H(JsonStore.ResolveBranchForStaff(sc, cfg)))
               .Append("). The salary paid for the last ").Append(recs.Count).Append(" month(s) on record is set out below.</p>");
 
-            string cur = ReportEncode(cfg.GetDisplayCurrency());
+            string cur = H(cfg.GetDisplayCurrency());
             sb.Append("<table><tr><th>Month</th><th class='n'>Basic (").Append(cur).Append(")</th><th class='n'>Gross (").Append(cur)
               .Append(")</th><th class='n'>Deductions (").Append(cur).Append(")</th><th class='n'>Net Pay (").Append(cur).Append(")</th></tr>");
             foreach (PayslipRecord r in recs)
             {
-                ReportRow(sb, false, r.PayPeriodLabel, "#" + FmtMoney(ReportBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay));
+                ReportRow(sb, false, r.PayPeriodLabel, "#" + FmtMoney(GetBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay));
             }
             if (recs.Count == 0) sb.Append("<tr><td colspan='5'>No stored payslip was found for this employee.</td></tr>");
             else
             {
                 decimal n = recs.Count;
-                ReportRow(sb, true, "Monthly average", "#" + FmtMoney(Math.Round(recs.Sum(x => ReportBasic(x)) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.GrossPay) / n, 2)),
+                ReportRow(sb, true, "Monthly average", "#" + FmtMoney(Math.Round(recs.Sum(x => GetBasic(x)) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.GrossPay) / n, 2)),
                     "#" + FmtMoney(Math.Round(recs.Sum(x => x.TotDeduction) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.NetPay) / n, 2)));
             }
             sb.Append("</table>");
             sb.Append("<p>This certificate is issued at the request of the employee and carries no liability on the part of the employer.</p>");
-            sb.Append("<div class='sign'><div>Prepared by</div><div>Authorised Signatory<br>").Append(ReportEncode(cfg.GetDisplayDepartment())).Append("</div></div>");
+            sb.Append("<div class='sign'><div>Prepared by</div><div>Authorised Signatory<br>").Append(H(cfg.GetDisplayDepartment())).Append("</div></div>");
             ReportPageEnd(sb, cfg, makerLogo, issueDate, false);
             return sb.ToString();
         }
 
         // ─── Shared CSV / HTML pieces ────────────────────────────────
-
-        /// <summary>One CSV line; cells with a comma, quote or line break are quoted.</summary>
-        private static string ReportCsvLine(params string[] cells)
-        {
-            return String.Join(",", cells.Select(c =>
-            {
-                string s = c ?? "";
-                return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
-            }));
-        }
-
-        private static string ReportEncode(string s)
-        {
-            return WebUtility.HtmlEncode(s ?? "");
-        }
 
         private static string ReportImageUri(byte[] bytes, string nameForType)
         {
@@ -549,9 +517,9 @@ namespace HospitalPayslipSender
             foreach (string c in cells)
             {
                 string s = c ?? "";
-                if (s.StartsWith("#", StringComparison.Ordinal)) sb.Append("<td class='n'>").Append(ReportEncode(s.Substring(1))).Append("</td>");
+                if (s.StartsWith("#", StringComparison.Ordinal)) sb.Append("<td class='n'>").Append(H(s.Substring(1))).Append("</td>");
                 else if (s.StartsWith("\u0001", StringComparison.Ordinal)) sb.Append("<td>").Append(s.Substring(1)).Append("</td>");
-                else sb.Append("<td>").Append(ReportEncode(s)).Append("</td>");
+                else sb.Append("<td>").Append(H(s)).Append("</td>");
             }
             sb.Append("</tr>");
         }
@@ -562,14 +530,14 @@ namespace HospitalPayslipSender
             sb.Append("<div class='meta'>");
             for (int i = 0; i + 1 < pairs.Length; i += 2)
             {
-                sb.Append("<span>").Append(ReportEncode(pairs[i])).Append(": <b>").Append(ReportEncode(pairs[i + 1])).Append("</b></span>");
+                sb.Append("<span>").Append(H(pairs[i])).Append(": <b>").Append(H(pairs[i + 1])).Append("</b></span>");
             }
             sb.Append("</div>");
         }
 
         private static void ReportPageStart(StringBuilder sb, AppConfig cfg, string logoPath, string title)
         {
-            sb.Append("<!DOCTYPE html><html><head><meta charset='utf-8'><title>").Append(ReportEncode(title)).Append("</title><style>")
+            sb.Append("<!DOCTYPE html><html><head><meta charset='utf-8'><title>").Append(H(title)).Append("</title><style>")
               .Append("body{font-family:'Segoe UI',Arial,sans-serif;color:#1f2937;margin:24px 32px;font-size:13px}")
               .Append(".head{display:flex;align-items:center;border-bottom:3px solid #0f4c81;padding-bottom:10px}.head img{max-height:72px;margin-right:16px}")
               .Append(".co{font-size:22px;font-weight:bold;color:#0f4c81}.sub{color:#4b5563}h1{font-size:19px;text-align:center;letter-spacing:1px;margin:18px 0 8px}")
@@ -585,9 +553,9 @@ namespace HospitalPayslipSender
             {
                 sb.Append("<img src='").Append(ReportImageUri(File.ReadAllBytes(logoPath), logoPath)).Append("' alt='Logo'>");
             }
-            sb.Append("<div><div class='co'>").Append(ReportEncode(cfg.GetDisplayCompanyName())).Append("</div><div class='sub'>").Append(ReportEncode(cfg.GetDisplayDepartment()));
-            if (!String.IsNullOrWhiteSpace(cfg.CompanySubtitle)) sb.Append(" | ").Append(ReportEncode(cfg.CompanySubtitle.Trim()));
-            sb.Append("</div></div></div><h1>").Append(ReportEncode(title)).Append("</h1>");
+            sb.Append("<div><div class='co'>").Append(H(cfg.GetDisplayCompanyName())).Append("</div><div class='sub'>").Append(H(cfg.GetDisplayDepartment()));
+            if (!String.IsNullOrWhiteSpace(cfg.CompanySubtitle)) sb.Append(" | ").Append(H(cfg.CompanySubtitle.Trim()));
+            sb.Append("</div></div></div><h1>").Append(H(title)).Append("</h1>");
         }
 
         private static void ReportPageEnd(StringBuilder sb, AppConfig cfg, byte[] makerLogo, string date, bool signatures)
@@ -595,8 +563,8 @@ namespace HospitalPayslipSender
             if (signatures) sb.Append("<div class='sign'><div>Prepared by</div><div>Checked by</div><div>Approved by</div></div>");
             sb.Append("<div class='foot'>");
             if (makerLogo != null && makerLogo.Length > 0) sb.Append("<img src='").Append(ReportImageUri(makerLogo, ".jpg")).Append("' alt=''>");
-            sb.Append("<span>Generated ").Append(ReportEncode(date)).Append(" | ").Append(ReportEncode(cfg.GetDisplayCompanyName())).Append(" - ")
-              .Append(ReportEncode(cfg.GetDisplayDepartment())).Append(" | ").Append(ReportContactLine).Append("</span></div></body></html>");
+            sb.Append("<span>Generated ").Append(H(date)).Append(" | ").Append(H(cfg.GetDisplayCompanyName())).Append(" - ")
+              .Append(H(cfg.GetDisplayDepartment())).Append(" | ").Append(ReportContactLine).Append("</span></div></body></html>");
         }
     }
 }

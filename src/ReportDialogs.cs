@@ -153,7 +153,7 @@ namespace HospitalPayslipSender
             btnMonthlyStaff.Click += (s, e) => OpenMonthly(true);
             grpMonth.Controls.AddRange(new Control[] { lblM, cmbBatch, btnMonthly, btnMonthlyStaff });
 
-            GroupBox grpYear = new GroupBox { Text = "Annual Payroll & Branch Summary", Location = new Point(12, 196), Width = 680, Height = 130 };
+            GroupBox grpYear = new GroupBox { Text = "Annual Payroll && Branch Summary", Location = new Point(12, 196), Width = 680, Height = 130 };
             Label lblY = new Label { Text = "Year:", Location = new Point(14, 32), Width = 86 };
             cmbYear = new ComboBox { Location = new Point(104, 28), Width = 100, DropDownStyle = ComboBoxStyle.DropDownList };
             SortedSet<int> years = new SortedSet<int>();

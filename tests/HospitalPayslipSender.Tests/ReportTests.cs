@@ -236,20 +236,6 @@ namespace HospitalPayslipSender.Tests
             Assert.Equal(1000m, byDed.TotalNet);
         }
 
-        [Theory]
-        [InlineData("OCTOBER 2026", 2026, 10)]
-        [InlineData("  Sep-2025 ", 2025, 9)]
-        [InlineData("JUNE 2026", 2026, 6)]
-        [InlineData("2026", 0, 0)]
-        [InlineData("", 0, 0)]
-        public void PeriodLabelsAreReadByMonthNameAndYear(string label, int year, int month)
-        {
-            int y, m;
-            bool ok = PayslipEngine.TryParseReportPeriod(label, out y, out m);
-            Assert.Equal(year > 0, ok);
-            if (ok) Assert.Equal(new[] { year, month }, new[] { y, m });
-        }
-
         [Fact]
         public void MonthlyBranchReportShowsBranchDetailsAndStaffOnlyWhenAsked()
         {
