@@ -41,16 +41,17 @@ namespace HospitalPayslipSender
             {
                 bar.Controls.Add(new PictureBox { Location = new Point(18, 16), Size = new Size(64, 64), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Image = companyLogo });
             }
-            bar.Controls.Add(new Label { Text = cfg.GetDisplayCompanyName().ToUpperInvariant(), Location = new Point(textLeft, 18), Size = new Size(560 - textLeft, 30), Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = Color.White });
-            bar.Controls.Add(new Label { Text = cfg.GetDisplayDepartment() + "  |  Payslip Email & Staff Archive System", Location = new Point(textLeft, 54), Size = new Size(560 - textLeft, 22), ForeColor = Color.FromArgb(219, 234, 254) });
+            bar.Controls.Add(new Label { Text = cfg.GetDisplayCompanyName().ToUpperInvariant(), Location = new Point(textLeft, 18), Size = new Size(560 - textLeft, 30), Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = Color.White, UseMnemonic = false });
+            bar.Controls.Add(new Label { Text = cfg.GetDisplayDepartment() + "  |  Payslip Email & Staff Archive System", Location = new Point(textLeft, 54), Size = new Size(560 - textLeft, 22), ForeColor = Color.FromArgb(219, 234, 254), UseMnemonic = false });
 
             PictureBox picMaker = new PictureBox { Location = new Point(22, 112), Size = new Size(210, 64), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(255, 255, 0) };
             // The maker's logo may be missing; the box then shows only its colour.
             Bitmap maker = Program.LoadFendevelLogoBitmap();
             if (maker != null) picMaker.Image = maker;
-            Label lblMaker = new Label { Text = "FENDEVEL Universal Payslip & Staff System\r\nDesign and Developed By : J. Sample\r\nHelpdesk : 070 5550100", Location = new Point(248, 112), Size = new Size(310, 64), ForeColor = Color.FromArgb(31, 41, 55) };
+            Label lblMaker = new Label { Text = "FENDEVEL Universal Payslip & Staff System\r\nDesign and Developed By : J. Sample\r\nHelpdesk : 070 5550100", Location = new Point(248, 112), Size = new Size(310, 64), ForeColor = Color.FromArgb(31, 41, 55), UseMnemonic = false };
 
-            lblStatus = new Label { Text = "Starting...", Location = new Point(22, 196), Size = new Size(534, 22), ForeColor = Color.DimGray };
+            // The status texts contain "&", shown as it is rather than as a mnemonic.
+            lblStatus = new Label { Text = "Starting...", Location = new Point(22, 196), Size = new Size(534, 22), ForeColor = Color.DimGray, UseMnemonic = false };
             progress = new ProgressBar { Location = new Point(22, 224), Size = new Size(534, 18), Minimum = 0, Maximum = 100 };
             body.Controls.AddRange(new Control[] { picMaker, lblMaker, lblStatus, progress });
         }
@@ -118,7 +119,7 @@ namespace HospitalPayslipSender
             StartPosition = firstTime ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
             Font = new Font("Segoe UI", 9.5f);
 
-            Label lblTitle = new Label { Text = firstTime ? "Welcome - Set Up Your Organization" : "Company Branding & FENDEVEL Admin", Location = new Point(16, 12), Size = new Size(592, 26), Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 76, 129) };
+            Label lblTitle = new Label { Text = firstTime ? "Welcome - Set Up Your Organization" : "Company Branding && FENDEVEL Admin", Location = new Point(16, 12), Size = new Size(592, 26), Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 76, 129) };
             Label lblInfo = new Label { Text = firstTime ? "These details brand the payslip emails, reports and certificates. Moving from another PC? Use 'Restore from Backup' instead." : "Changes show at once in the header, Settings and About, and in payslips formatted from now on.", Location = new Point(16, 40), Size = new Size(592, 36), ForeColor = Color.DimGray };
             Controls.AddRange(new Control[] { lblTitle, lblInfo });
 
@@ -277,7 +278,7 @@ namespace HospitalPayslipSender
             BackupManifest manifest = MainForm.RunBackupRestoreWizard(this, _store, out zip, out rebound, out cleared);
             if (manifest == null) return;
             _cfg = _store.LoadConfig();
-            string msg = "Backup restored: " + _cfg.GetDisplayCompanyName() + " (" + manifest.BatchCount + " batch(es)).";
+            string msg = "Backup restored: " + _cfg.GetDisplayCompanyName() + " (" + manifest.BatchCount + " batch(es), " + _store.LoadStaffMaster().Count + " staff profile(s)).";
             if (cleared > 0) msg += "\n" + cleared + " Gmail App Password(s) could not be carried over; re-enter them in Tab 4.";
             if (_cfg.AdminSetupCompleted)
             {
@@ -352,7 +353,7 @@ namespace HospitalPayslipSender
             StartPosition = FormStartPosition.CenterScreen; ShowInTaskbar = true; Font = new Font("Segoe UI", 9.5f);
 
             var lblTitle = new Label { Text = "Operator Password Required", Location = new Point(16, 14), Size = new Size(382, 24), Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(185, 28, 28) };
-            var lblInfo = new Label { Text = "Enter the operator password to open " + config.GetDisplayCompanyName() + ".", Location = new Point(16, 40), Size = new Size(382, 34), ForeColor = Color.DimGray };
+            var lblInfo = new Label { Text = "Enter the operator password to open " + config.GetDisplayCompanyName() + ".", Location = new Point(16, 40), Size = new Size(382, 34), ForeColor = Color.DimGray, UseMnemonic = false };
             var txtPass = new TextBox { Location = new Point(16, 80), Width = 382, UseSystemPasswordChar = true };
             var chkShow = new CheckBox { Text = "Show", Location = new Point(16, 110), AutoSize = true };
             chkShow.CheckedChanged += delegate { txtPass.UseSystemPasswordChar = !chkShow.Checked; };
@@ -451,7 +452,7 @@ namespace HospitalPayslipSender
             txtCode = new TextBox { Location = new Point(x, 64), Width = 296 };
             Label lblName = new Label { Text = "Branch Name *:", Location = new Point(x, 94), AutoSize = true };
             txtName = new TextBox { Location = new Point(x, 114), Width = 296 };
-            Label lblSite = new Label { Text = "Site/Sec Codes (comma separated, e.g. 1/ 10, 2/ 05):", Location = new Point(x, 144), Size = new Size(296, 20) };
+            Label lblSite = new Label { Text = "Site/Sec Codes (e.g. 1/ 10, 2/ 05):", Location = new Point(x, 144), Size = new Size(296, 20) };
             txtSite = new TextBox { Location = new Point(x, 164), Width = 296 };
             Label lblDetails = new Label { Text = "Details (address, phone - printed on reports):", Location = new Point(x, 194), Size = new Size(296, 20) };
             txtDetails = new TextBox { Location = new Point(x, 214), Width = 296, Height = 60, Multiline = true };
@@ -471,6 +472,9 @@ namespace HospitalPayslipSender
             FormClosing += delegate { if (_changed && DialogResult != DialogResult.OK) DialogResult = DialogResult.OK; };
 
             Controls.AddRange(new Control[] { lblTitle, grid, lblCode, txtCode, lblName, txtName, lblSite, txtSite, lblDetails, txtDetails, btnNew, btnSave, btnRemove, lblStatus, btnClose });
+            // Branch names that staff carry but the config lacks (e.g. from an import) are listed
+            // too, so they can be renamed; start-up seeds them the same way.
+            if (JsonStore.EnsureBranchesSeededFromMaster(_cfg, _master)) { _store.SaveConfig(_cfg); _changed = true; }
             RefreshGrid(null);
         }
 
