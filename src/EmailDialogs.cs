@@ -44,7 +44,7 @@ namespace HospitalPayslipSender
             txtPassword = new TextBox { Location = new Point(150, 151), Width = 220, UseSystemPasswordChar = true };
             CheckBox chkShow = new CheckBox { Text = "Show", Location = new Point(380, 152), AutoSize = true };
             chkShow.CheckedChanged += delegate { txtPassword.UseSystemPasswordChar = !chkShow.Checked; };
-            Label lblPwNote = new Label { Text = isNew ? "Gmail: the 16-character App password (2-Step Verification on)." : "Leave blank to keep the saved password.", Location = new Point(150, 176), Width = 310, Height = 18, Font = new Font("Segoe UI", 8.3f), ForeColor = Color.DimGray };
+            Label lblPwNote = new Label { Text = isNew ? "Gmail: the 16-character App password." : "Leave blank to keep the saved password.", Location = new Point(150, 176), Width = 310, Height = 18, Font = new Font("Segoe UI", 8.3f), ForeColor = Color.DimGray };
             Label lblHost = new Label { Text = "SMTP Host / Port:", Location = new Point(16, 204), Width = 130 };
             txtHost = new TextBox { Location = new Point(150, 201), Width = 230, Text = target.SmtpHost ?? "" };
             txtPort = new TextBox { Location = new Point(390, 201), Width = 70, Text = target.SmtpPort > 0 ? target.SmtpPort.ToString(System.Globalization.CultureInfo.InvariantCulture) : "" };

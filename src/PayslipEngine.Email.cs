@@ -261,7 +261,14 @@ namespace HospitalPayslipSender
             private void StartTls()
             {
                 SslStream ssl = new SslStream(_stream, false, ValidateServerCertificate);
-                ssl.AuthenticateAsClient(_host);
+                try
+                {
+                    ssl.AuthenticateAsClient(_host);
+                }
+                catch (Exception ex)
+                {
+                    throw new SmtpException("Secure connection (TLS) to " + _host + " failed: " + (ex.InnerException ?? ex).Message, ex);
+                }
                 SetStream(ssl);
             }
 

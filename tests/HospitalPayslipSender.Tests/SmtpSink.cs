@@ -176,10 +176,12 @@ namespace HospitalPayslipSender.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "smtp_sink_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
+            OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
             // Mono's PKCS#12 reader knows the older SHA1/3DES protection only.
             OpenSsl(dir, "pkcs12 -export -in cert.pem -inkey key.pem -out sink.pfx -passout pass:sink -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-            return new X509Certificate2(Path.Combine(dir, "sink.pfx"), "sink");
+            X509Certificate2 cert = new X509Certificate2(Path.Combine(dir, "sink.pfx"), "sink");
+            Directory.Delete(dir, true);
+            return cert;
         }
 
         private static void OpenSsl(string dir, string args)
