@@ -143,7 +143,7 @@ namespace HospitalPayslipSender
             // rather than behind it.
             splitMonths.BringToFront();
 
-            Panel pSummaryHeader = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = Color.White };
+            Panel pSummaryHeader = new Panel { Dock = DockStyle.Top, Height = 32, Width = 820, BackColor = Color.White };
             // Anchored left and right, so the title label stretches and can slide under the
             // right-anchored buttons when the pane gets narrow.
             lblStaffCareerSummary = new Label { Text = "All Months Salary Details", Location = new Point(4, 7), Width = 330, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(31, 41, 55), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
