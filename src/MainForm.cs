@@ -137,6 +137,9 @@ namespace HospitalPayslipSender
                 _idleTimer.Dispose();
                 _idleTimer = null;
             }
+            // Mono's DataGridView clears its selection while it is disposed, which would refresh
+            // the staff profile into the already disposed months grid: the staff rows go first.
+            if (gridStaff != null) gridStaff.Rows.Clear();
             base.OnFormClosed(e);
         }
 
