@@ -7,9 +7,22 @@ namespace HospitalPayslipSender.Tests
     /// <summary>Temp folders and runs of the built program (a copy of it, so its data folder is the test's own).</summary>
     internal static class TestPaths
     {
+        // Every folder of one test run lies under one root, removed when the run ends, so runs leave nothing in the temp folder.
+        private static readonly string Root = MakeRoot();
+
+        private static string MakeRoot()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "PayslipTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            EventHandler remove = (s, e) => { try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            AppDomain.CurrentDomain.DomainUnload += remove;
+            AppDomain.CurrentDomain.ProcessExit += remove;
+            return root;
+        }
+
         public static string NewTempDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "PayslipTests_" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
