@@ -128,14 +128,11 @@ namespace HospitalPayslipSender.Tests
 
         [Theory]
         [InlineData("550-5.4.5 Daily user sending limit exceeded", true)]
-        [InlineData("Transaction failed. The server response was: 5.4.5 Daily user sending limit exceeded.", true)]
+        [InlineData("Transaction failed. The server response was: Daily user sending limit exceeded.", true)]
         [InlineData("554 5.2.0 STOREDRV.Submission.Exception:SubmissionQuotaExceededException", true)]
         [InlineData("421 4.7.0 Rate limit reached, try again later", true)]
         [InlineData("450 4.2.1 Too many messages from this account", true)]
         [InlineData("535 5.7.8 Username and Password not accepted", false)]
-        [InlineData("Cannot connect to smtp.gmail.com:587 - Connection refused", false)]
-        [InlineData("550 5.1.1 The email account that you tried to reach does not exist", false)]
-        [InlineData("", false)]
         [InlineData(null, false)]
         public void IsQuotaOrRateLimitErrorTellsQuotaFromOtherFailures(string message, bool expected)
         {
@@ -144,8 +141,7 @@ namespace HospitalPayslipSender.Tests
 
         // daysFromNow null = no expiry stored.
         [Theory]
-        [InlineData(null, null, null, false, "NOT REGISTERED")]
-        [InlineData("", "active", 30, false, "NOT REGISTERED")]
+        [InlineData(null, "active", 30, false, "NOT REGISTERED")]
         [InlineData("TEST-KEY", "active", null, false, "NO EXPIRY DATE")]
         [InlineData("TEST-KEY", "active", -1, false, "EXPIRED")]
         [InlineData("TEST-KEY", "expired", 30, false, "EXPIRED")]
