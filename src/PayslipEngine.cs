@@ -73,12 +73,7 @@ namespace HospitalPayslipSender
             {
                 ZipArchiveEntry entry = zip.GetEntry("word/document.xml");
                 if (entry == null) throw new InvalidDataException("Not a Word document (word/document.xml is missing): " + Path.GetFileName(path));
-                XDocument doc;
-                using (Stream s = entry.Open())
-                {
-                    doc = XDocument.Load(s, LoadOptions.PreserveWhitespace);
-                }
-                foreach (XElement p in doc.Descendants(w + "p"))
+                foreach (XElement p in LoadZipXml(entry).Descendants(w + "p"))
                 {
                     StringBuilder sb = new StringBuilder();
                     foreach (XElement el in p.Descendants())
