@@ -361,11 +361,9 @@ namespace HospitalPayslipSender
             if (String.IsNullOrWhiteSpace(cfg.CompanyLogoPath)) return "";
             string path = Path.IsPathRooted(cfg.CompanyLogoPath) ? cfg.CompanyLogoPath : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cfg.CompanyLogoPath);
             if (!File.Exists(path)) return "";
-            string ext = Path.GetExtension(path).ToLowerInvariant();
-            string mime = ext == ".jpg" || ext == ".jpeg" ? "image/jpeg" : ext == ".gif" ? "image/gif" : ext == ".bmp" ? "image/bmp" : "image/png";
             try
             {
-                return "data:" + mime + ";base64," + Convert.ToBase64String(File.ReadAllBytes(path));
+                return ReportImageUri(File.ReadAllBytes(path), path);
             }
             catch
             {
