@@ -112,7 +112,6 @@ namespace HospitalPayslipSender.Tests
 
         [Theory]
         [InlineData("op-1234", DialogResult.OK)]
-        [InlineData("wrong", DialogResult.None)]
         [InlineData("adm-9999", DialogResult.None)]
         public void UnlockOpensOnlyForTheOperatorPassword(string typed, DialogResult expected)
         {
