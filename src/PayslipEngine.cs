@@ -453,28 +453,26 @@ namespace HospitalPayslipSender
         /// <summary>Labels of all deduction and memo lines in the batches, each once, sorted.</summary>
         public static List<string> GetAllDeductionHeads(IEnumerable<BatchFile> batches)
         {
-            Dictionary<string, string> seen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (batches != null)
+            List<string> heads = new List<string>();
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (batches == null) return heads;
+            foreach (BatchFile b in batches)
             {
-                foreach (BatchFile b in batches)
+                if (b == null || b.Entries == null) continue;
+                foreach (BatchSlipEntry e in b.Entries)
                 {
-                    if (b == null || b.Entries == null) continue;
-                    foreach (BatchSlipEntry e in b.Entries)
+                    if (e.Payslip == null) continue;
+                    foreach (List<MoneyItem> list in new[] { e.Payslip.Deductions, e.Payslip.MemoItems })
                     {
-                        if (e.Payslip == null) continue;
-                        foreach (List<MoneyItem> list in new[] { e.Payslip.Deductions, e.Payslip.MemoItems })
+                        if (list == null) continue;
+                        foreach (MoneyItem m in list)
                         {
-                            if (list == null) continue;
-                            foreach (MoneyItem m in list)
-                            {
-                                string label = (m.Label ?? "").Trim();
-                                if (label.Length > 0 && !seen.ContainsKey(label)) seen[label] = label;
-                            }
+                            string label = (m.Label ?? "").Trim();
+                            if (label.Length > 0 && seen.Add(label)) heads.Add(label);
                         }
                     }
                 }
             }
-            List<string> heads = new List<string>(seen.Values);
             heads.Sort(StringComparer.OrdinalIgnoreCase);
             return heads;
         }
