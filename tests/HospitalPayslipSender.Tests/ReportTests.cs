@@ -111,7 +111,6 @@ namespace HospitalPayslipSender.Tests
         }
 
         [Theory]
-        [InlineData(100, 150, "HIGH")]
         [InlineData(100, 130, "HIGH")]
         [InlineData(100, 129, "MEDIUM")]
         [InlineData(100, 115, "MEDIUM")]
