@@ -318,17 +318,18 @@ namespace HospitalPayslipSender.Tests
         [Fact]
         public void SalaryCertificateDialogWritesTheCertificateWithTheChosenFields()
         {
-            BatchFile sep = Import("SEP.txt", Slip("SEPTEMBER 2026", "A/7", "2/ 05", 100000m), Slip("SEPTEMBER 2026", "102", "1/ 10", 50000m));
-            using (SalaryCertificateDialog dlg = new SalaryCertificateDialog(_cfg, _store, _master["A/7"], new List<BatchFile> { sep }))
+            // The file lands in the shared temp folder: an Emp No of this run alone keeps other runs' files apart.
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            BatchFile sep = Import("SEP.txt", Slip("SEPTEMBER 2026", "A/" + id, "2/ 05", 100000m), Slip("SEPTEMBER 2026", "102", "1/ 10", 50000m));
+            using (SalaryCertificateDialog dlg = new SalaryCertificateDialog(_cfg, _store, _master["A/" + id], new List<BatchFile> { sep }))
             {
                 Field<TextBox>(dlg, "txtTo").Text = "The Bank Manager";
                 Field<TextBox>(dlg, "txtRef").Text = "REF/99";
-                DateTime before = DateTime.Now.AddSeconds(-1);
                 // Opening the page fails where no program opens .html (as under Mono here); the
                 // file is written before that.
                 try { dlg.GetType().GetMethod("Generate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dlg, null); }
                 catch (TargetInvocationException) { }
-                string file = Directory.GetFiles(Path.GetTempPath(), "Salary_Certificate_A7_*.html").Where(f => File.GetLastWriteTime(f) >= before).Single();
+                string file = Assert.Single(Directory.GetFiles(Path.GetTempPath(), "Salary_Certificate_A" + id + "_*.html"));
                 byte[] bytes = File.ReadAllBytes(file);
                 string html = Encoding.UTF8.GetString(bytes);
                 File.Delete(file);
