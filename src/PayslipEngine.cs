@@ -210,7 +210,6 @@ namespace HospitalPayslipSender
             const string border = "*------------------------------------*";
             const string rule = "|------------------------------------|";
             string hospital = !String.IsNullOrWhiteSpace(r.Hospital) ? r.Hospital : (cfg != null ? cfg.GetDisplayCompanyName() : "");
-            decimal subTotal = r.SubTotal != 0m ? r.SubTotal : SumItems(r.Earnings);
             List<string> o = new List<string>();
             o.Add(border);
             o.Add(BoxLine("  " + hospital));
@@ -221,7 +220,7 @@ namespace HospitalPayslipSender
             o.Add(rule);
             o.Add(BoxLine(" E A R N I N G S"));
             foreach (MoneyItem m in r.Earnings) o.Add(BoxMoney(m.Label, m.Amount));
-            o.Add(BoxLine(String.Format("SUB TOTAL        : {0,13}", FmtMoney(subTotal))));
+            o.Add(BoxLine(String.Format("SUB TOTAL        : {0,13}", FmtMoney(r.SubTotal))));
             foreach (MoneyItem m in r.PostSub) o.Add(BoxMoney(m.Label, m.Amount));
             o.Add(rule);
             o.Add(BoxLine(String.Format(" GROSS PAY        : {0,12}", FmtMoney(r.GrossPay))));
@@ -274,7 +273,7 @@ namespace HospitalPayslipSender
             sb.Append("<table style=\"width:100%;border-collapse:collapse;font-size:13px;\">");
             HtmlHeadRow(sb, "EARNINGS");
             foreach (MoneyItem m in r.Earnings) HtmlMoneyRow(sb, m.Label, m.Amount, cur, false);
-            HtmlMoneyRow(sb, "SUB TOTAL", r.SubTotal != 0m ? r.SubTotal : SumItems(r.Earnings), cur, true);
+            HtmlMoneyRow(sb, "SUB TOTAL", r.SubTotal, cur, true);
             foreach (MoneyItem m in r.PostSub) HtmlMoneyRow(sb, m.Label, m.Amount, cur, false);
             HtmlMoneyRow(sb, "GROSS PAY", r.GrossPay, cur, true);
             HtmlHeadRow(sb, "DEDUCTIONS");
@@ -321,7 +320,7 @@ namespace HospitalPayslipSender
             sb.AppendLine(line);
             sb.AppendLine("EARNINGS");
             foreach (MoneyItem m in r.Earnings) sb.AppendLine(PlainMoney("  " + m.Label, m.Amount, cur));
-            sb.AppendLine(PlainMoney("SUB TOTAL", r.SubTotal != 0m ? r.SubTotal : SumItems(r.Earnings), cur));
+            sb.AppendLine(PlainMoney("SUB TOTAL", r.SubTotal, cur));
             foreach (MoneyItem m in r.PostSub) sb.AppendLine(PlainMoney("  " + m.Label, m.Amount, cur));
             sb.AppendLine(PlainMoney("GROSS PAY", r.GrossPay, cur));
             sb.AppendLine(line);
