@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace HospitalPayslipSender
 {
@@ -105,7 +106,7 @@ namespace HospitalPayslipSender
             daysLeft = 0;
             if (String.IsNullOrWhiteSpace(LicenseKey)) { state = "NOT REGISTERED"; return false; }
             DateTime expiry;
-            if (!DateTime.TryParse(LicenseExpiresAt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out expiry)) { state = "NO EXPIRY DATE"; return false; }
+            if (!DateTime.TryParse(LicenseExpiresAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiry)) { state = "NO EXPIRY DATE"; return false; }
             daysLeft = Math.Max(0, (int)Math.Ceiling((expiry - DateTime.Now).TotalDays));
             string status = (LicenseStatus ?? "").Trim();
             if (!String.Equals(status, "active", StringComparison.OrdinalIgnoreCase)) { state = status.Length == 0 ? "INACTIVE" : status.ToUpperInvariant(); return false; }
