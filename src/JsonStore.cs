@@ -1341,7 +1341,7 @@ namespace HospitalPayslipSender
             return count;
         }
 
-        private static decimal ExtractBasic(PayslipRecord r)
+        internal static decimal ExtractBasic(PayslipRecord r)
         {
             decimal b = 0;
             if (r != null && r.Earnings != null)

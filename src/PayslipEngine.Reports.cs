@@ -154,7 +154,7 @@ namespace HospitalPayslipSender
                     Name = !String.IsNullOrWhiteSpace(r.Name) ? r.Name : (sc != null ? sc.Name ?? "" : ""),
                     Branch = branch,
                     Nic = sc != null ? sc.Nic ?? "" : "",
-                    Basic = GetBasic(r)
+                    Basic = JsonStore.ExtractBasic(r)
                 };
                 AddScheduleRows(r.Deductions, false, template, byLabel, heads);
                 AddScheduleRows(r.MemoItems, true, template, byMemoLabel, memos);
@@ -429,7 +429,7 @@ namespace HospitalPayslipSender
                         if (ded && amt == 0m) continue;
                         n++;
                         ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(amt), n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Designation,
-                            "#" + FmtMoney(GetBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay)));
+                            "#" + FmtMoney(JsonStore.ExtractBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay)));
                     }
                     sb.Append("</table>");
                 }
@@ -485,13 +485,13 @@ namespace HospitalPayslipSender
               .Append(")</th><th class='n'>Deductions (").Append(cur).Append(")</th><th class='n'>Net Pay (").Append(cur).Append(")</th></tr>");
             foreach (PayslipRecord r in recs)
             {
-                ReportRow(sb, false, r.PayPeriodLabel, "#" + FmtMoney(GetBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay));
+                ReportRow(sb, false, r.PayPeriodLabel, "#" + FmtMoney(JsonStore.ExtractBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay));
             }
             if (recs.Count == 0) sb.Append("<tr><td colspan='5'>No stored payslip was found for this employee.</td></tr>");
             else
             {
                 decimal n = recs.Count;
-                ReportRow(sb, true, "Monthly average", "#" + FmtMoney(Math.Round(recs.Sum(x => GetBasic(x)) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.GrossPay) / n, 2)),
+                ReportRow(sb, true, "Monthly average", "#" + FmtMoney(Math.Round(recs.Sum(x => JsonStore.ExtractBasic(x)) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.GrossPay) / n, 2)),
                     "#" + FmtMoney(Math.Round(recs.Sum(x => x.TotDeduction) / n, 2)), "#" + FmtMoney(Math.Round(recs.Sum(x => x.NetPay) / n, 2)));
             }
             sb.Append("</table>");

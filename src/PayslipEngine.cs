@@ -741,7 +741,7 @@ namespace HospitalPayslipSender
                 gross += p.GrossPay;
                 ded += p.TotDeduction;
                 net += p.NetPay;
-                sb.AppendLine(CsvRow(p.PayPeriodLabel, kv.Key.BatchId, p.SiteSec, FmtMoney(GetBasic(p)), FmtMoney(p.GrossPay), FmtMoney(p.TotDeduction), FmtMoney(p.NetPay), kv.Value.DeliveryStatus, kv.Value.LastSentAt));
+                sb.AppendLine(CsvRow(p.PayPeriodLabel, kv.Key.BatchId, p.SiteSec, FmtMoney(JsonStore.ExtractBasic(p)), FmtMoney(p.GrossPay), FmtMoney(p.TotDeduction), FmtMoney(p.NetPay), kv.Value.DeliveryStatus, kv.Value.LastSentAt));
             }
             sb.AppendLine(CsvRow("TOTAL (" + rows.Count + " month(s))", "", "", "", FmtMoney(gross), FmtMoney(ded), FmtMoney(net), "", ""));
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
@@ -754,16 +754,6 @@ namespace HospitalPayslipSender
             string[] formats = { "MMMM yyyy", "MMM yyyy" };
             if (DateTime.TryParseExact(Regex.Replace((label ?? "").Trim(), @"\s+", " "), formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d)) return d.Year * 12 + d.Month;
             return 0;
-        }
-
-        private static decimal GetBasic(PayslipRecord p)
-        {
-            decimal basic = 0m;
-            foreach (MoneyItem m in p.Earnings)
-            {
-                if (m.Label == "BASIC") basic += m.Amount;
-            }
-            return basic;
         }
 
         public static void ExportBatchRegisterCsv(BatchFile batch, Dictionary<string, StaffContact> master, string path)
@@ -798,7 +788,7 @@ namespace HospitalPayslipSender
                 if (byDed && amt == 0m) continue;
 
                 count++;
-                decimal b = GetBasic(p);
+                decimal b = JsonStore.ExtractBasic(p);
                 basic += b;
                 gross += p.GrossPay;
                 ded += p.TotDeduction;
