@@ -1908,7 +1908,6 @@ namespace HospitalPayslipSender
 
             MergePayslipStaffIntoMaster(master, parsed, cfg);
             SaveStaffMaster(master);
-            UpdateSnapshotStaffMasterHash(batchId);
 
             int appended = 0;
             foreach (PayslipRecord r in parsed)
@@ -1974,6 +1973,7 @@ namespace HospitalPayslipSender
 
             SaveBatch(batch);
             RecalculateStaffMasterSalaries(master);
+            UpdateSnapshotStaffMasterHash(batchId);
 
             return appended;
         }

@@ -121,11 +121,14 @@ namespace HospitalPayslipSender.Tests
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
             BatchFile b = store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
+            // A later month stored first: the append's recalculation then saves the master again (9001's latest pay).
+            store.ImportDocxAsBatch(Write(dir, "WARD_B_NOV2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("92,000.00", "91,000.00")), master);
 
             int added = store.AppendPayslipsToBatch(b.BatchId, Write(dir, "late.txt", OneSlip.Replace("9001", "9005") + "\r\n" + OneSlip.Replace("9001", "9006")), master, store.LoadConfig());
 
             BatchFile after = store.LoadBatch(store.GetBatchPath(b.BatchId));
             Assert.Equal(new object[] { 2, 3, 276000.00m }, new object[] { added, after.TotalStaff, after.TotalNet });
+            Assert.False(store.WasStaffMasterModifiedSinceSnapshot(store.GetPendingUndoSnapshot()));
         }
 
         [Fact]
