@@ -369,8 +369,12 @@ namespace HospitalPayslipSender
                 // shift this mapping.
                 if (historyIdxSel > 0 && bi != historyIdxSel - 1) continue;
                 var b = _allBatches[bi];
+                // As in the profile code, a batch with no entry list and entries with no Payslip
+                // are skipped.
+                if (b.Entries == null) continue;
                 foreach (var e in b.Entries)
                 {
+                    if (e.Payslip == null) continue;
                     if (q.Length > 0)
                     {
                         bool hit = (e.Payslip.EmpNo ?? "").ToLowerInvariant().Contains(q) ||

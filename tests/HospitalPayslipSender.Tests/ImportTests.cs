@@ -4,7 +4,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 namespace HospitalPayslipSender.Tests
@@ -162,6 +165,23 @@ namespace HospitalPayslipSender.Tests
 
             Assert.False(File.Exists(store.GetBatchPath(nov.BatchId)));
             Assert.Equal(new object[] { "OCTOBER 2026", 92000m }, new object[] { master["9001"].LatestPeriod, master["9001"].LatestNetPay });
+        }
+
+        [Fact]
+        public void HistoryTabListsStoredSlipsAndSkipsBatchesAndEntriesWithoutThem()
+        {
+            JsonStore store = new JsonStore(TestPaths.NewTempDir());
+            store.ImportDocxAsBatch(Write(TestPaths.NewTempDir(), "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster());
+            Write(store.BatchesDir, "NOV.json", "{\"BatchId\":\"NOV\",\"PeriodLabel\":\"NOVEMBER 2026\",\"Entries\":null}");
+            Write(store.BatchesDir, "DEC.json", "{\"BatchId\":\"DEC\",\"PeriodLabel\":\"DECEMBER 2026\",\"Entries\":[{\"RecipientEmail\":\"a@b.lk\"}]}");
+            using (MainForm mf = new MainForm())
+            {
+                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(MainForm).GetField("_store", flags).SetValue(mf, store);
+                typeof(MainForm).GetMethod("RefreshHistoryTab", flags).Invoke(mf, null);
+                DataGridView grid = (DataGridView)typeof(MainForm).GetField("gridHistory", flags).GetValue(mf);
+                Assert.Equal("OCTOBER 2026 9001", String.Join(";", grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + " " + r.Cells[1].Value)));
+            }
         }
 
         [Fact]
