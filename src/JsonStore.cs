@@ -835,7 +835,11 @@ namespace HospitalPayslipSender
                     AppConfig currentCfg = this.LoadConfig();
                     this.CreateBackupZip(currentCfg, Path.Combine(backupsDir, "pre_restore_safety_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip"), null);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // Without the safety copy the current data is kept: nothing below is deleted.
+                    throw new IOException("The safety backup of the current data could not be saved into backups\\, so nothing was restored: " + ex.Message, ex);
+                }
             }
 
             ClearDirectorySafe(this.BatchesDir);

@@ -193,6 +193,14 @@ namespace HospitalPayslipSender.Tests
             Assert.Equal("Acme Hospital", target.LoadConfig().CompanyName);
             Assert.Equal("North", target.LoadStaffMaster()["4523"].Branch);
             Assert.Single(target.ListBatchFiles());
+
+            // Where the safety copy of the data already there cannot be written (a file stands
+            // where backups\ goes), that data stays and nothing is restored.
+            JsonStore blocked = new JsonStore(TestPaths.NewTempDir());
+            blocked.SaveBatch(new BatchFile { BatchId = "2026_09", PeriodLabel = "SEPTEMBER 2026" });
+            File.WriteAllText(Path.Combine(blocked.BaseDir, "backups"), "");
+            Assert.Throws<IOException>(() => blocked.RestoreBackupZip(zip, null, out _, out _));
+            Assert.Equal("SEPTEMBER 2026", blocked.LoadAllBatches().Single().PeriodLabel);
         }
 
         [Fact]
