@@ -314,7 +314,9 @@ namespace HospitalPayslipSender
 
             pnlTop.Controls.AddRange(new Control[] { lbl, cmbBranch, lblHeadInfo, btnCsvSel, btnCsvAll, btnPdfSel });
 
-            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, SplitterDistance = 400, Padding = new Padding(8) };
+            // The width the split fills comes before the distance: on the default 150 px width the
+            // distance would be cut down, and then scaled up with the width when docked.
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = ClientSize.Width, SplitterDistance = 400, Padding = new Padding(8) };
 
             gridHeads = new DataGridView
             {

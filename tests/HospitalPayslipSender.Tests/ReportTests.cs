@@ -170,6 +170,15 @@ namespace HospitalPayslipSender.Tests
             Assert.Contains("DEDUCTION SCHEDULE - W.&amp; 0.P.", html);
             Assert.Contains("<td class='n'>16,800.00</td>", html);
             Assert.Contains("All Branches", html);
+
+            using (DeductionScheduleDialog dlg = new DeductionScheduleDialog(oct, _master, _cfg))
+            {
+                dlg.Show();
+                Assert.Equal(400, dlg.Controls.OfType<SplitContainer>().Single().SplitterDistance);
+                // Mono's grid clears its selection while it is disposed, which would refill the
+                // already disposed detail grid: the heads go first.
+                Field<DataGridView>(dlg, "gridHeads").Rows.Clear();
+            }
         }
 
         [Fact]
