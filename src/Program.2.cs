@@ -335,6 +335,9 @@ namespace HospitalPayslipSender
             gridHeads.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Staff", FillWeight = 42, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight } });
             gridHeads.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Total (" + _cfg.GetDisplayCurrency() + ")", FillWeight = 85, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight } });
             gridHeads.SelectionChanged += (s, e) => PopulateDetailGrid();
+            // Mono's grid clears its selection while it is disposed, which would refill the
+            // already disposed detail grid: the heads go first when the dialog closes.
+            FormClosed += (s, e) => gridHeads.Rows.Clear();
 
             gridStaff = new DataGridView
             {

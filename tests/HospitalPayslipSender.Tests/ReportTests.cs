@@ -175,9 +175,13 @@ namespace HospitalPayslipSender.Tests
             {
                 dlg.Show();
                 Assert.Equal(400, dlg.Controls.OfType<SplitContainer>().Single().SplitterDistance);
-                // Mono's grid clears its selection while it is disposed, which would refill the
-                // already disposed detail grid: the heads go first.
-                Field<DataGridView>(dlg, "gridHeads").Rows.Clear();
+                // Closing it raises no UI error (the program shows those in its error box).
+                Exception uiError = null;
+                System.Threading.ThreadExceptionEventHandler onError = (s, e) => uiError = e.Exception;
+                Application.ThreadException += onError;
+                dlg.Close();
+                Application.ThreadException -= onError;
+                Assert.Null(uiError);
             }
         }
 
