@@ -478,6 +478,7 @@ namespace HospitalPayslipSender
                 Height = 44,
                 Font = new Font("Segoe UI", 8.2f),
                 ForeColor = Color.FromArgb(75, 85, 99),
+                UseMnemonic = false,
                 Text = "Saves & restores ALL JSON payslips (works without source .docx), staff profiles, photos, logo & settings (with optional New-PC passphrase)."
             };
             grpSecurity.Controls.Add(lblDrInfo);
@@ -500,7 +501,8 @@ namespace HospitalPayslipSender
                 Width = 412,
                 Height = 72,
                 Font = new Font("Segoe UI", 8.5f),
-                ForeColor = Color.FromArgb(31, 41, 55)
+                ForeColor = Color.FromArgb(31, 41, 55),
+                UseMnemonic = false
             };
             grpAdmin.Controls.Add(lblCfgAdminStatus);
 
@@ -643,6 +645,7 @@ namespace HospitalPayslipSender
                 Height = 110,
                 Font = new Font("Segoe UI", 8.3f),
                 ForeColor = Color.FromArgb(75, 85, 99),
+                UseMnemonic = false,
                 Text = "FENDEVEL Universal Payroll: Free Annual License managed via licensing.example.\r\n" +
                        "• If license expires, ONLY Email Sending pauses until renewed for free.\r\n" +
                        "• Payslip viewing, uploading, variance audits & PDF certificates remain 100% active.\r\n" +

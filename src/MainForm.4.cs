@@ -23,7 +23,7 @@ namespace HospitalPayslipSender
             Panel bar = new Panel { Dock = DockStyle.Top, Height = 86, BackColor = Color.FromArgb(15, 76, 129), Padding = new Padding(18) };
             // Stays hidden until branding finds an existing logo file.
             picAboutLogo = new PictureBox { Location = new Point(18, 12), Size = new Size(62, 62), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Visible = false };
-            lblAboutBrandTitle = new Label { Text = "FENDEVEL UNIVERSAL PAYSLIP & STAFF SYSTEM", Font = new Font("Segoe UI", 14.5f, FontStyle.Bold), ForeColor = Color.White, Location = new Point(22, 14), Width = 830, Height = 30 };
+            lblAboutBrandTitle = new Label { Text = "FENDEVEL UNIVERSAL PAYSLIP & STAFF SYSTEM", Font = new Font("Segoe UI", 14.5f, FontStyle.Bold), ForeColor = Color.White, Location = new Point(22, 14), Width = 830, Height = 30, UseMnemonic = false };
             lblAboutBrandSub = new Label { Text = "Universal Community Edition by FENDEVEL — 100% Free to Use (Optional Voluntary Donation Only)", Font = new Font("Segoe UI", 9.8f), ForeColor = Color.FromArgb(219, 234, 254), Location = new Point(22, 48), Width = 830, Height = 22 };
             bar.Controls.AddRange(new Control[] { picAboutLogo, lblAboutBrandTitle, lblAboutBrandSub });
             card.Controls.Add(bar);
@@ -425,18 +425,19 @@ namespace HospitalPayslipSender
             JsonStore.NormalizeSenderAccounts(_config);
             List<SenderAccountConfig> actives = _config.GetEffectiveSenderAccounts(true);
             int readyCount = 0, verifiedCount = 0, totalCapacity = 0; bool anyUnlimited = false;
+            SenderAccountConfig firstReady = null;
             foreach (SenderAccountConfig acc in actives)
             {
                 // Readiness here also needs a non-blank SenderEmail for non-Outlook accounts. The
                 // grid's password check above does not require this.
                 bool isReady = acc.EmailProvider == "Outlook" || (!string.IsNullOrWhiteSpace(acc.SenderEmail) && !string.IsNullOrEmpty(JsonStore.UnprotectSecret(acc.EncryptedPassword)));
                 // Uses the same capacity rule as the accounts grid. Only ready accounts add to it.
-                if (isReady) { readyCount++; if (acc.LastConnectionVerified) verifiedCount++; if (acc.DailyLimit <= 0) anyUnlimited = true; else totalCapacity += Math.Max(0, acc.DailyLimit - acc.SentTodayCount); }
+                if (isReady) { if (firstReady == null) firstReady = acc; readyCount++; if (acc.LastConnectionVerified) verifiedCount++; if (acc.DailyLimit <= 0) anyUnlimited = true; else totalCapacity += Math.Max(0, acc.DailyLimit - acc.SentTodayCount); }
             }
             // Badge states in order: nothing ready, every ready account verified, or some saved
             // but not all verified.
             if (readyCount == 0) { lblConnBadge.Text = "No Email App ID Configured -> Open Tab 4"; lblConnBadge.ForeColor = Color.FromArgb(254, 202, 202); return; }
-            if (verifiedCount == readyCount) { lblConnBadge.Text = readyCount == 1 ? string.Format("Connected: {0} ({1})", actives[0].EmailProvider == "Outlook" ? "Outlook" : actives[0].SenderEmail, anyUnlimited ? "Unlimited" : (totalCapacity + "/day left")) : string.Format("{0} App IDs Connected ({1} today left)", readyCount, anyUnlimited ? "Unlimited" : totalCapacity.ToString(System.Globalization.CultureInfo.InvariantCulture)); lblConnBadge.ForeColor = Color.FromArgb(187, 247, 208); return; }
+            if (verifiedCount == readyCount) { lblConnBadge.Text = readyCount == 1 ? string.Format("Connected: {0} ({1})", firstReady.EmailProvider == "Outlook" ? "Outlook" : firstReady.SenderEmail, anyUnlimited ? "Unlimited" : (totalCapacity + "/day left")) : string.Format("{0} App IDs Connected ({1} today left)", readyCount, anyUnlimited ? "Unlimited" : totalCapacity.ToString(System.Globalization.CultureInfo.InvariantCulture)); lblConnBadge.ForeColor = Color.FromArgb(187, 247, 208); return; }
             lblConnBadge.Text = string.Format("{0} Account(s) Saved ({1} Verified — Test in Tab 4)", readyCount, verifiedCount); lblConnBadge.ForeColor = Color.FromArgb(254, 240, 138);
         }
 

@@ -166,7 +166,7 @@ namespace HospitalPayslipSender
             string html = PayslipEngine.FormatEmailHtml(row.Entry.Payslip, _config);
             // The second-resolution timestamp gives each view its own file. Two views of the same
             // employee within one second overwrite each other.
-            string filePath = Path.Combine(Path.GetTempPath(), string.Format("Payslip_{0}_{1}.html", string.IsNullOrEmpty(row.Entry.Payslip.EmpNo) ? "Staff" : row.Entry.Payslip.EmpNo, DateTime.Now.ToString("yyyyMMdd_HHmmss")));
+            string filePath = Path.Combine(Path.GetTempPath(), string.Format("Payslip_{0}_{1}.html", string.IsNullOrEmpty(row.Entry.Payslip.EmpNo) ? "Staff" : String.Concat(row.Entry.Payslip.EmpNo.Where(Char.IsLetterOrDigit)), DateTime.Now.ToString("yyyyMMdd_HHmmss")));
             // The UTF-8 BOM lets the browser detect the encoding of non-ASCII names and currency
             // symbols.
             File.WriteAllText(filePath, html, new System.Text.UTF8Encoding(true));

@@ -397,17 +397,20 @@ namespace HospitalPayslipSender {
                 }
                 finally {
                     // Final disk save so Stop/complete always persists the batch
+                    Exception saveError = null;
                     try {
-                        // Exceptions from this save are swallowed so that the cached clients below
-                        // are still disposed.
+                        // An exception from this save is held until the cached clients below are
+                        // disposed, then thrown, so the run ends in the error message.
                         _store.SaveBatch(targetBatch);
                     }
-                    catch {
+                    catch (Exception ex) {
+                        saveError = ex;
                     }
 
                     foreach (var kv in clientBySlotId) {
                         try { kv.Value.Dispose(); } catch { }
                     }
+                    if (saveError != null) throw saveError;
                 }
 
                 // The result layout is sent, failed, switches, and then 1 if every account ran
@@ -450,7 +453,7 @@ namespace HospitalPayslipSender {
                 }
                 else {
                     int[] res = (int[])e.Result;
-                    lblProgress.Text = string.Format("Completed {0}/{0} | Total Sent: {1} | Failed: {2}", queue.Count, res[0], res[1]);
+                    lblProgress.Text = string.Format("Completed {0}/{1} | Total Sent: {2} | Failed: {3}", res[0] + res[1], queue.Count, res[0], res[1]);
 
                     string quotaNote = (res.Length > 3 && res[3] == 1)
                         ? "\n\nNOTICE: All configured Gmail App IDs reached their daily limit today. Add another App ID in Tab 4 (500/day each) or continue tomorrow for remaining Pending staff."
@@ -684,10 +687,11 @@ namespace HospitalPayslipSender {
                 }
                 using (Font f = new Font("Segoe UI", 26f, FontStyle.Bold)) {
                     using (Brush b = new SolidBrush(Color.FromArgb(51, 65, 85))) { // slate-700
-                        StringFormat sf = new StringFormat();
-                        sf.Alignment = StringAlignment.Center;
-                        sf.LineAlignment = StringAlignment.Center;
-                        g.DrawString(initials, f, b, new RectangleF(0, 0, 112, 112), sf);
+                        using (StringFormat sf = new StringFormat()) {
+                            sf.Alignment = StringAlignment.Center;
+                            sf.LineAlignment = StringAlignment.Center;
+                            g.DrawString(initials, f, b, new RectangleF(0, 0, 112, 112), sf);
+                        }
                     }
                 }
             }

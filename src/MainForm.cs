@@ -149,8 +149,8 @@ namespace HospitalPayslipSender
             this.Controls.Add(header);
 
             picTopLogo = new PictureBox { Location = new Point(12, 8), Size = new Size(40, 40), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Visible = false };
-            lblHeaderTitle = new Label { Text = "FENDEVEL UNIVERSAL PAYSLIP & STAFF SYSTEM", Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Color.White, Location = new Point(14, 7), Width = 710, Height = 22 };
-            lblHeaderSub = new Label { Text = "Universal Community Edition by FENDEVEL — Open for All Organizations", Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(191, 219, 254), Location = new Point(14, 30), Width = 710, Height = 18 };
+            lblHeaderTitle = new Label { Text = "FENDEVEL UNIVERSAL PAYSLIP & STAFF SYSTEM", Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Color.White, Location = new Point(14, 7), Width = 710, Height = 22, UseMnemonic = false };
+            lblHeaderSub = new Label { Text = "Universal Community Edition by FENDEVEL — Open for All Organizations", Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(191, 219, 254), Location = new Point(14, 30), Width = 710, Height = 18, UseMnemonic = false };
             // Right-anchored with a right-aligned label so the badge stays against the Lock button
             // when the window is resized.
             lblConnBadge = new Label { Text = "Email Not Connected", Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Color.FromArgb(254, 240, 138), Location = new Point(730, 17), Width = 370, TextAlign = ContentAlignment.MiddleRight, Anchor = AnchorStyles.Top | AnchorStyles.Right };
