@@ -67,10 +67,8 @@ namespace HospitalPayslipSender
 
             toolbar.Controls.AddRange(new Control[] { lblBranch, cmbStaffBranch, lblFilter, cmbStaffFilter, lblSearch, txtStaffSearch, btnAdd, btnEdit, btnAssign, btnBranchManager, btnBranchSummary, btnBranchReports, btnImport, btnExport, btnOpenMaster });
 
-            // Split Container. It is given the width the page has at the window's starting size
-            // before the distance: on the default 150 px width the distance would be cut down, and
-            // then scaled up with the width when docked.
-            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = 1245, SplitterDistance = 540, Padding = new Padding(6) };
+            // Split Container
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = StartPageWidth, SplitterDistance = 540, Padding = new Padding(6) };
             page.Controls.Add(split);
             // Docking is laid out from the back of the z-order forward. Without BringToFront, the
             // Fill container added after the toolbar would be docked first and run up underneath
@@ -138,7 +136,8 @@ namespace HospitalPayslipSender
             pDetails.Controls.AddRange(new Control[] { picStaffAvatar, btnUpload, btnRemove, lblProfTitle, lblProfMeta, lblProfSalary, btnEditProfile, btnStatement, btnPrintMonth, btnOfficialCert });
 
             // Right Pane Bottom: Career & Month-by-Month ledger
-            // Given its starting height before the distance, as the outer split is given its width.
+            // Given its starting height before the distance, as the outer split is given
+            // StartPageWidth.
             SplitContainer splitMonths = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Height = 437, SplitterDistance = 210 };
             split.Panel2.Controls.Add(splitMonths);
             // This follows the same docking rule as the outer split. The details card was added to
@@ -250,8 +249,7 @@ namespace HospitalPayslipSender
 
             toolbar.Controls.AddRange(new Control[] { lblBatch, cmbHistBatch, lblSearch, txtHistSearch, btnResend, btnRefresh });
 
-            // Given the page's starting width before the distance, as on the staff tab.
-            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = 1245, SplitterDistance = 690, Padding = new Padding(8, 2, 8, 2) };
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = StartPageWidth, SplitterDistance = 690, Padding = new Padding(8, 2, 8, 2) };
             page.Controls.Add(split);
             // Brings the Fill container to the front so it is docked after the toolbar and starts
             // below it.

@@ -98,6 +98,13 @@ namespace HospitalPayslipSender
 
         private Timer _idleTimer;
         private bool _isLocking = false;
+
+        /// <summary>
+        /// The tab pages' width at the window's starting size. A tab's split gets it before its
+        /// distance: on the default 150 px width the distance would be cut down, and then scaled
+        /// up with the width when docked.
+        /// </summary>
+        private const int StartPageWidth = 1245;
         #endregion
 
         public MainForm()
