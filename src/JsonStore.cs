@@ -1608,30 +1608,30 @@ namespace HospitalPayslipSender
             return null;
         }
 
-        public BatchFile ImportDocxAsBatch(string docxPath, Dictionary<string, StaffContact> master)
+        public BatchFile ImportReportAsBatch(string reportPath, Dictionary<string, StaffContact> master)
         {
-            return ImportDocxAsBatch(docxPath, master, LoadConfig());
+            return ImportReportAsBatch(reportPath, master, LoadConfig());
         }
 
-        public BatchFile ImportDocxAsBatch(string docxPath, Dictionary<string, StaffContact> master, AppConfig cfg)
+        public BatchFile ImportReportAsBatch(string reportPath, Dictionary<string, StaffContact> master, AppConfig cfg)
         {
             if (cfg == null) cfg = LoadConfig();
 
-            List<PayslipRecord> records = PayslipEngine.ParsePayslipDocx(docxPath);
+            List<PayslipRecord> records = PayslipEngine.ParsePayslipFile(reportPath);
 
             if (records.Count == 0)
             {
                 throw new InvalidDataException("No valid payslips were found in this file. Existing data was not modified.");
             }
 
-            string fileHash = ComputeFileSha256(docxPath);
+            string fileHash = ComputeFileSha256(reportPath);
             string period = records[0].PayPeriodLabel;
-            string batchId = MakeBatchId(period, Path.GetFileName(docxPath));
+            string batchId = MakeBatchId(period, Path.GetFileName(reportPath));
             string batchPath = GetBatchPath(batchId);
 
             UploadSnapshot snap = new UploadSnapshot();
             snap.CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            snap.ActionDescription = String.Format("Upload '{0}' -> Batch {1} ({2} slips)", Path.GetFileName(docxPath), batchId, records.Count);
+            snap.ActionDescription = String.Format("Upload '{0}' -> Batch {1} ({2} slips)", Path.GetFileName(reportPath), batchId, records.Count);
             snap.BatchId = batchId;
             snap.BatchExistedBefore = File.Exists(batchPath);
             snap.PreviousBatchJson = snap.BatchExistedBefore ? File.ReadAllText(batchPath, Encoding.UTF8) : "";
@@ -1666,7 +1666,7 @@ namespace HospitalPayslipSender
             batch.BatchId = batchId;
             batch.PeriodLabel = period;
             batch.Hospital = records[0].Hospital;
-            batch.SourceFileName = Path.GetFileName(docxPath);
+            batch.SourceFileName = Path.GetFileName(reportPath);
             batch.SourceFileHash = fileHash;
             batch.UploadedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             batch.TotalStaff = records.Count;

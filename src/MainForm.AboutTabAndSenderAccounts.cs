@@ -65,7 +65,7 @@ namespace HospitalPayslipSender
             card.Controls.Add(grp);
 
             Button btnAdmin = new Button { Text = "FENDEVEL Admin", Location = new Point(24, 518), Width = 138, Height = 38, BackColor = Color.FromArgb(15, 76, 129), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-            btnAdmin.Click += (sender, e) => OpenFendeVeldminSetupAction();
+            btnAdmin.Click += (sender, e) => OpenFendevelAdminSetupAction();
             Button btnFree = new Button { Text = "Export Installer", Location = new Point(168, 518), Width = 134, Height = 38, BackColor = Color.FromArgb(30, 64, 175), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
             btnFree.Click += (sender, e) => ExportFreewareCopyAction();
             Button btnExp = new Button { Text = "Export Backup", Location = new Point(308, 518), Width = 132, Height = 38, BackColor = Color.FromArgb(22, 101, 52), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };

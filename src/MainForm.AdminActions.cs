@@ -63,7 +63,7 @@ namespace HospitalPayslipSender
             }
         }
 
-        private void OpenFendeVeldminSetupAction()
+        private void OpenFendevelAdminSetupAction()
         {
             // With no admin password stored there is nothing to verify yet.
             if (!string.IsNullOrEmpty(_config.AdminPasswordHash))
@@ -82,7 +82,7 @@ namespace HospitalPayslipSender
             RefreshAboutTab();
         }
 
-        private void ChangeFendeVeldminPasswordAction()
+        private void ChangeFendevelAdminPasswordAction()
         {
             using (ChangeAdminPasswordDialog dlg = new ChangeAdminPasswordDialog(_config))
             {

@@ -213,7 +213,7 @@ namespace HospitalPayslipSender {
             btnSendBulk.Enabled = false;
             btnResendSelected.Enabled = false;
             btnTestSend.Enabled = false;
-            btnUploadDocx.Enabled = false;
+            btnUploadReport.Enabled = false;
             btnEditBatchEmail.Enabled = false;
             btnStopSend.Enabled = true;
 
@@ -436,7 +436,7 @@ namespace HospitalPayslipSender {
                 btnSendBulk.Enabled = true;
                 btnResendSelected.Enabled = true;
                 btnTestSend.Enabled = true;
-                btnUploadDocx.Enabled = true;
+                btnUploadReport.Enabled = true;
                 btnEditBatchEmail.Enabled = true;
                 btnStopSend.Enabled = false;
 

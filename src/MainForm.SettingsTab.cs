@@ -517,7 +517,7 @@ namespace HospitalPayslipSender
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Segoe UI", 9f, FontStyle.Bold)
             };
-            btnSetupCompany.Click += delegate { OpenFendeVeldminSetupAction(); };
+            btnSetupCompany.Click += delegate { OpenFendevelAdminSetupAction(); };
             grpAdmin.Controls.Add(btnSetupCompany);
 
             Button btnChangeAdminPw = new Button
@@ -529,7 +529,7 @@ namespace HospitalPayslipSender
                 Font = small,
                 ForeColor = Color.Black
             };
-            btnChangeAdminPw.Click += delegate { ChangeFendeVeldminPasswordAction(); };
+            btnChangeAdminPw.Click += delegate { ChangeFendevelAdminPasswordAction(); };
             grpAdmin.Controls.Add(btnChangeAdminPw);
 
             Button btnRenewLicense = new Button

@@ -29,7 +29,7 @@ namespace HospitalPayslipSender
         private TextBox txtBatchNotes;
         private TextBox txtBatchBoxSlip;
         private TextBox txtSubject;
-        private Button btnUploadDocx;
+        private Button btnUploadReport;
         private Button btnUndoUpload;
         private Button btnDeleteBatch;
         private Button btnTestSend;

@@ -30,11 +30,6 @@ namespace HospitalPayslipSender
         private static readonly object AuditLogLock = new object();
 
         /// <summary>Reads a .docx, .txt or .rpt report; the file type is taken from the extension.</summary>
-        public static List<PayslipRecord> ParsePayslipDocx(string path)
-        {
-            return ParsePayslipFile(path);
-        }
-
         public static List<PayslipRecord> ParsePayslipFile(string path)
         {
             List<PayslipRecord> result = new List<PayslipRecord>();

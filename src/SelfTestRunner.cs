@@ -25,7 +25,7 @@ namespace HospitalPayslipSender
         /// Returns 0 when all checks pass, 1 when any check fails and 2 when a step throws. The
         /// report file is written in all three cases.
         /// </summary>
-        public static int Run(string docxPath, string reportOutPath)
+        public static int Run(string reportPath, string reportOutPath)
         {
             List<string> report = new List<string>();
             List<string> failures = new List<string>();
@@ -55,7 +55,7 @@ namespace HospitalPayslipSender
                 // When the input report is absent, a stored batch JSON is turned back into boxed
                 // slip text and imported in its place. The expected totals then come from that
                 // stored batch. When neither file exists, the path is passed on unchanged.
-                if (!File.Exists(docxPath))
+                if (!File.Exists(reportPath))
                 {
                     string jsonTest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "batches", "OCTOBER_2026__PAYSLIP_OCT_2026.json");
                     if (File.Exists(jsonTest))
@@ -71,13 +71,13 @@ namespace HospitalPayslipSender
                         // UTF-8 without a byte-order mark, as for every text file this test
                         // writes.
                         File.WriteAllText(syntheticTxt, sb.ToString(), new System.Text.UTF8Encoding(false));
-                        docxPath = syntheticTxt;
+                        reportPath = syntheticTxt;
                     }
                 }
                 Dictionary<string, StaffContact> master = store.LoadStaffMaster();
                 // The staff master comes from the fresh temp store, so this import is also what
                 // must create staff_master.json on disk.
-                BatchFile batch = store.ImportDocxAsBatch(docxPath, master);
+                BatchFile batch = store.ImportReportAsBatch(reportPath, master);
                 string batchFile = store.GetBatchPath(batch.BatchId);
                 Assert(File.Exists(batchFile), "Batch JSON file not created: " + batchFile, failures);
                 Assert(File.Exists(store.StaffMasterPath), "staff_master.json not created", failures);
@@ -132,7 +132,7 @@ namespace HospitalPayslipSender
                 e1.LastSentAt = "2026-11-11 09:56:00";
                 e1.History.Add(new DeliveryAttempt { Timestamp = e1.LastSentAt, RecipientEmail = e1.RecipientEmail, Subject = "PAYSLIP - OCTOBER 2026", Status = "Sent", Details = "OK" });
                 store.SaveBatch(reloaded);
-                BatchFile reimported = store.ImportDocxAsBatch(docxPath, master);
+                BatchFile reimported = store.ImportReportAsBatch(reportPath, master);
                 BatchSlipEntry e1b = reimported.Entries.Find(e => e.Payslip.EmpNo == "4523");
                 // Re-importing must merge into the existing batch rather than add a new one. The
                 // three-batch count checked later depends on this.
@@ -163,12 +163,12 @@ namespace HospitalPayslipSender
                     "*------------------------------------*"
                 });
                 File.WriteAllText(txtBatch, oneSlipText, new System.Text.UTF8Encoding(false));
-                BatchFile bWard = store.ImportDocxAsBatch(txtBatch, master);
+                BatchFile bWard = store.ImportReportAsBatch(txtBatch, master);
                 // The site/section text is expected verbatim, inner space included.
                 Assert(bWard.TotalStaff == 1 && bWard.Entries[0].Payslip.SiteSec == "2/ 05", "TXT multi-location batch failed", failures);
                 string rptBatch = Path.Combine(tempDir, "WARD_C_OCT2026.rpt");
                 File.WriteAllText(rptBatch, oneSlipText.Replace("9001", "9002"), new System.Text.UTF8Encoding(false));
-                BatchFile bWardRpt = store.ImportDocxAsBatch(rptBatch, master);
+                BatchFile bWardRpt = store.ImportReportAsBatch(rptBatch, master);
                 Assert(bWardRpt.TotalStaff == 1 && bWardRpt.Entries[0].Payslip.EmpNo == "9002", ".RPT report import failed", failures);
 
                 // Only the gross lines and the net figure change. The 8,000.00 deduction stays, so
@@ -227,7 +227,7 @@ namespace HospitalPayslipSender
                 Assert(File.Exists(stmtPath) && File.ReadAllText(stmtPath).Contains("251,553.30"), "ExportStaffHistoryToCsv failed", failures);
 
                 // 5) Duplicate upload detection (SHA256)
-                string fileHash = JsonStore.ComputeFileSha256(docxPath);
+                string fileHash = JsonStore.ComputeFileSha256(reportPath);
                 BatchFile dupMatch = store.FindExistingBatchByHash(fileHash);
                 Assert(dupMatch != null && dupMatch.BatchId == batch.BatchId, "Duplicate file hash lookup failed", failures);
 
@@ -239,7 +239,7 @@ namespace HospitalPayslipSender
                     Replace("100,000.00", "200,000.00").Replace("8,000.00", "16,000.00").
                     Replace("92,000.00", "184,000.00").Replace(" 92000.00 ", "184000.00 ");
                 File.WriteAllText(wrongMonthTxt, wrongMonthContent, new System.Text.UTF8Encoding(false));
-                BatchFile wrongBatch = store.ImportDocxAsBatch(wrongMonthTxt, master);
+                BatchFile wrongBatch = store.ImportReportAsBatch(wrongMonthTxt, master);
                 Assert(master.ContainsKey("9999") && File.Exists(store.GetBatchPath(wrongBatch.BatchId)), "Wrong batch import setup failed", failures);
                 // Undo must delete the last batch and also put back the staff master as it was
                 // before that upload. Employee 9999 added by the upload must go, while 4523 must
@@ -249,7 +249,7 @@ namespace HospitalPayslipSender
                 Assert(!File.Exists(store.GetBatchPath(wrongBatch.BatchId)), "UndoLastUpload did not remove wrong batch", failures);
                 Assert(!masterAfterUndo.ContainsKey("9999") && masterAfterUndo.ContainsKey("4523"), "UndoLastUpload did not restore staff_master", failures);
 
-                BatchFile wrongBatch2 = store.ImportDocxAsBatch(wrongMonthTxt, masterAfterUndo);
+                BatchFile wrongBatch2 = store.ImportReportAsBatch(wrongMonthTxt, masterAfterUndo);
                 // This edit is made after the upload, so the snapshot check must report a change.
                 // DeleteBatchSafely must then keep the edit rather than restore the snapshot as
                 // undo does.
@@ -311,7 +311,7 @@ namespace HospitalPayslipSender
                 File.WriteAllText(acmeTxt, acmeContent, new System.Text.UTF8Encoding(false));
                 // The live config is passed in so that its currency symbol and footer appear in
                 // the stored HTML message, as in "LKR 45,000.00".
-                BatchFile acmeBatch = store.ImportDocxAsBatch(acmeTxt, finalMaster, loadedUniv);
+                BatchFile acmeBatch = store.ImportReportAsBatch(acmeTxt, finalMaster, loadedUniv);
                 Assert(acmeBatch.TotalStaff == 1 && acmeBatch.Entries[0].Payslip.EmpNo == "ST-10" && acmeBatch.Entries[0].Payslip.SiteSec == "HQ-FIN", "Universal company payslip pattern parse failed", failures);
                 Assert(acmeBatch.Entries[0].MessageHtml.Contains("LKR 45,000.00") && acmeBatch.Entries[0].MessageHtml.Contains("ACME Confidential Slip"), "Universal currency/footer missing from formatted HTML", failures);
 

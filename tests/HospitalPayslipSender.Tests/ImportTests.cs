@@ -76,7 +76,7 @@ namespace HospitalPayslipSender.Tests
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
 
-            BatchFile b = store.ImportDocxAsBatch(ext == ".txt" ? OctoberReport.WriteTxt(dir) : OctoberReport.WriteDocx(dir), master);
+            BatchFile b = store.ImportReportAsBatch(ext == ".txt" ? OctoberReport.WriteTxt(dir) : OctoberReport.WriteDocx(dir), master);
 
             Assert.Equal("OCTOBER_2026__PAYSLIP_OCT_2026", b.BatchId);
             Assert.Equal(161, b.TotalStaff);
@@ -107,7 +107,7 @@ namespace HospitalPayslipSender.Tests
         {
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
-            BatchFile b = store.ImportDocxAsBatch(Write(dir, "ACME_NOV_2026.rpt", AcmeSlip + "\r\n" + AcmeSlip.Replace("ST-10", "ST-11")), store.LoadStaffMaster());
+            BatchFile b = store.ImportReportAsBatch(Write(dir, "ACME_NOV_2026.rpt", AcmeSlip + "\r\n" + AcmeSlip.Replace("ST-10", "ST-11")), store.LoadStaffMaster());
 
             PayslipRecord p = b.Entries[0].Payslip;
             Assert.Equal("NOVEMBER_2026__ACME_NOV_2026", b.BatchId);
@@ -123,9 +123,9 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            BatchFile b = store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
+            BatchFile b = store.ImportReportAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
             // A later month stored first: the append's recalculation then saves the master again (9001's latest pay).
-            store.ImportDocxAsBatch(Write(dir, "WARD_B_NOV2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("92,000.00", "91,000.00")), master);
+            store.ImportReportAsBatch(Write(dir, "WARD_B_NOV2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("92,000.00", "91,000.00")), master);
 
             int added = store.AppendPayslipsToBatch(b.BatchId, Write(dir, "late.txt", OneSlip.Replace("9001", "9005") + "\r\n" + OneSlip.Replace("9001", "9006")), master, store.LoadConfig());
 
@@ -140,8 +140,8 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
-            BatchFile wrong = store.ImportDocxAsBatch(Write(dir, "WRONG_NOV_2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("9001", "9999")), master);
+            store.ImportReportAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
+            BatchFile wrong = store.ImportReportAsBatch(Write(dir, "WRONG_NOV_2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("9001", "9999")), master);
 
             store.UndoLastUpload();
 
@@ -157,8 +157,8 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
-            BatchFile nov = store.ImportDocxAsBatch(Write(dir, "WARD_B_NOV2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("92,000.00", "91,000.00")), master);
+            store.ImportReportAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
+            BatchFile nov = store.ImportReportAsBatch(Write(dir, "WARD_B_NOV2026.txt", OneSlip.Replace("OCTOBER", "NOVEMBER").Replace("92,000.00", "91,000.00")), master);
             Assert.Equal(91000m, master["9001"].LatestNetPay);
 
             store.DeleteBatchSafely(nov.BatchId, master);
@@ -171,7 +171,7 @@ namespace HospitalPayslipSender.Tests
         public void HistoryTabListsStoredSlipsAndSkipsBatchesAndEntriesWithoutThem()
         {
             JsonStore store = new JsonStore(TestPaths.NewTempDir());
-            store.ImportDocxAsBatch(Write(TestPaths.NewTempDir(), "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster());
+            store.ImportReportAsBatch(Write(TestPaths.NewTempDir(), "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster());
             Write(store.BatchesDir, "NOV.json", "{\"BatchId\":\"NOV\",\"PeriodLabel\":\"NOVEMBER 2026\",\"Entries\":null}");
             Write(store.BatchesDir, "DEC.json", "{\"BatchId\":\"DEC\",\"PeriodLabel\":\"DECEMBER 2026\",\"Entries\":[{\"RecipientEmail\":\"a@b.lk\"}]}");
             using (MainForm mf = new MainForm())
@@ -190,7 +190,7 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            BatchFile b = store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip + "\r\n" + OneSlip.Replace("9001", "")), master);
+            BatchFile b = store.ImportReportAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip + "\r\n" + OneSlip.Replace("9001", "")), master);
             Assert.True(b.Entries[1].Payslip.IsBlocked);
             Assert.Equal("Blocked", b.Entries[1].DeliveryStatus);
 
@@ -211,7 +211,7 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            BatchFile b = store.ImportDocxAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
+            BatchFile b = store.ImportReportAsBatch(Write(dir, "WARD_B_OCT2026.txt", OneSlip), master);
             string csv = Write(dir, "contacts.csv", "Emp No,Name,Phone,E-mail Address,Notes,Active\r\n" +
                 "9001,\"OFFICER, TEST A.\",0771234567,test.officer@hospital.example,\"says \"\"hi\"\"\",yes\r\n9002,LEFT STAFF,,,,No\r\n");
 
@@ -254,7 +254,7 @@ namespace HospitalPayslipSender.Tests
             string dir = TestPaths.NewTempDir();
             JsonStore store = new JsonStore(dir);
             Dictionary<string, StaffContact> master = store.LoadStaffMaster();
-            BatchFile b = store.ImportDocxAsBatch(OctoberReport.WriteTxt(dir), master);
+            BatchFile b = store.ImportReportAsBatch(OctoberReport.WriteTxt(dir), master);
             string all = Path.Combine(dir, "all.csv"), some = Path.Combine(dir, "some.csv");
 
             PayslipEngine.ExportBatchRegisterCsv(b, master, all);
@@ -277,7 +277,7 @@ namespace HospitalPayslipSender.Tests
         {
             string app = TestPaths.NewAppDir();
             JsonStore store = new JsonStore(app);
-            BatchFile b = store.ImportDocxAsBatch(Write(app, "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster());
+            BatchFile b = store.ImportReportAsBatch(Write(app, "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster());
             Assert.Equal("Blocked", b.Entries[0].DeliveryStatus);
 
             ProgramRun run = ProgramRun.Start(app, "--import-contacts", Write(app, "in.csv", "Emp No,Email\r\n9001,test.officer@hospital.example\r\n"));
@@ -292,7 +292,7 @@ namespace HospitalPayslipSender.Tests
         {
             string app = TestPaths.NewAppDir();
             JsonStore store = new JsonStore(app);
-            BatchFile b = store.ImportDocxAsBatch(Write(app, "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster(), new AppConfig());
+            BatchFile b = store.ImportReportAsBatch(Write(app, "WARD_B_OCT2026.txt", OneSlip), store.LoadStaffMaster(), new AppConfig());
             Assert.DoesNotContain("data:image", b.Entries[0].MessageHtml);
             string png = Path.Combine(app, "logo.png");
             using (Bitmap bmp = new Bitmap(4, 4)) bmp.Save(png, ImageFormat.Png);

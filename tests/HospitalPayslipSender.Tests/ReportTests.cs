@@ -54,7 +54,7 @@ namespace HospitalPayslipSender.Tests
         {
             string path = Path.Combine(TestPaths.NewTempDir(), fileName);
             File.WriteAllText(path, String.Join("\r\n", slips), new UTF8Encoding(false));
-            return _store.ImportDocxAsBatch(path, _master, _cfg);
+            return _store.ImportReportAsBatch(path, _master, _cfg);
         }
 
         private static PayslipRecord Rec(string emp, decimal net)

@@ -24,7 +24,7 @@ namespace HospitalPayslipSender.Tests
         {
             string appDir = TestPaths.NewAppDir();
             JsonStore store = new JsonStore(appDir);
-            store.ImportDocxAsBatch(OctoberReport.WriteTxt(TestPaths.NewTempDir()), store.LoadStaffMaster());
+            store.ImportReportAsBatch(OctoberReport.WriteTxt(TestPaths.NewTempDir()), store.LoadStaffMaster());
             Assert.True(File.Exists(Path.Combine(appDir, "data", "batches", "OCTOBER_2026__PAYSLIP_OCT_2026.json")));
 
             AssertSelfTestPasses(appDir, Path.Combine(appDir, "no_such_report.docx"));
