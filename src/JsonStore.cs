@@ -768,7 +768,7 @@ namespace HospitalPayslipSender
                     }
                 }
 
-                bool hasBatches = false;
+                bool hasBackupData = false;
                 int bCount = 0;
                 int pCount = 0;
                 foreach (ZipArchiveEntry e in z.Entries)
@@ -777,7 +777,7 @@ namespace HospitalPayslipSender
                     if (fn.StartsWith("data/batches/", StringComparison.OrdinalIgnoreCase) && fn.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                     {
                         bCount++;
-                        hasBatches = true;
+                        hasBackupData = true;
                     }
                     else if (fn.StartsWith("data/photos/", StringComparison.OrdinalIgnoreCase) && !fn.EndsWith("/", StringComparison.OrdinalIgnoreCase))
                     {
@@ -785,11 +785,11 @@ namespace HospitalPayslipSender
                     }
                     else if (fn.Equals("data/staff_master.json", StringComparison.OrdinalIgnoreCase) || fn.Equals("data/config.json", StringComparison.OrdinalIgnoreCase))
                     {
-                        hasBatches = true;
+                        hasBackupData = true;
                     }
                 }
 
-                if(!hasBatches) throw new InvalidDataException("Selected ZIP does not contain valid payslip/staff backup data.");
+                if(!hasBackupData) throw new InvalidDataException("Selected ZIP does not contain valid payslip/staff backup data.");
                 return new BackupManifest { CompanyName = "(Earlier Backup Archive)", BatchCount = bCount, PhotoCount = pCount };
             }
         }

@@ -34,11 +34,11 @@ namespace HospitalPayslipSender
             // colour.
             System.Drawing.Bitmap brandFallback = Program.LoadFendevelLogoBitmap();
             if (brandFallback != null) picAboutFendevelLogo.Image = brandFallback;
-            Label s1 = new Label { Text = "Company : FENDEVEL  (Payroll Office Automation Services)", Location = new Point(332, 14), Width = 562, Height = 24, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(13, 71, 161) };
-            Label s2 = new Label { Text = "Design and Developed By : J. Sample", Location = new Point(332, 42), Width = 562, Height = 24, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(17, 24, 39) };
-            Label s3 = new Label { Text = "Helpdesk : 070 5550100", Location = new Point(332, 68), Width = 562, Height = 22, Font = new Font("Segoe UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(22, 101, 52) };
-            Label s4 = new Label { Text = "Free to Use | Optional Donate (If You Wish) : Acct No. 0000123456 — BOC, Central Branch", Location = new Point(332, 92), Width = 562, Height = 20, Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(146, 64, 14) };
-            brandPanel.Controls.AddRange(new Control[] { picAboutFendevelLogo, s1, s2, s3, s4 });
+            Label lblCompany = new Label { Text = "Company : FENDEVEL  (Payroll Office Automation Services)", Location = new Point(332, 14), Width = 562, Height = 24, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(13, 71, 161) };
+            Label lblDeveloper = new Label { Text = "Design and Developed By : J. Sample", Location = new Point(332, 42), Width = 562, Height = 24, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(17, 24, 39) };
+            Label lblHelpdesk = new Label { Text = "Helpdesk : 070 5550100", Location = new Point(332, 68), Width = 562, Height = 22, Font = new Font("Segoe UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(22, 101, 52) };
+            Label lblDonate = new Label { Text = "Free to Use | Optional Donate (If You Wish) : Acct No. 0000123456 — BOC, Central Branch", Location = new Point(332, 92), Width = 562, Height = 20, Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(146, 64, 14) };
+            brandPanel.Controls.AddRange(new Control[] { picAboutFendevelLogo, lblCompany, lblDeveloper, lblHelpdesk, lblDonate });
             card.Controls.Add(brandPanel);
 
             Label feat = new Label

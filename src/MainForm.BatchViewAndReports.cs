@@ -339,8 +339,8 @@ namespace HospitalPayslipSender
                     // Only deduction heads that occur in the current batch are offered.
                     foreach (string dname in PayslipEngine.GetAllDeductionHeads(new[] { _currentBatch })) cmbDeductionFilter.Items.Add(dname);
                 }
-                int tDed = !string.IsNullOrEmpty(prevDed) ? cmbDeductionFilter.Items.IndexOf(prevDed) : -1;
-                cmbDeductionFilter.SelectedIndex = tDed >= 0 ? tDed : 0;
+                int targetDedIdx = !string.IsNullOrEmpty(prevDed) ? cmbDeductionFilter.Items.IndexOf(prevDed) : -1;
+                cmbDeductionFilter.SelectedIndex = targetDedIdx >= 0 ? targetDedIdx : 0;
             }
         }
 

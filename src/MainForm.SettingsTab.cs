@@ -379,7 +379,7 @@ namespace HospitalPayslipSender
             btnLockNow.Click += delegate { LockSystemNow(); };
             grpSecurity.Controls.Add(btnLockNow);
 
-            Label lblAutoLockInfo = new Label
+            Label lblDisasterRecoveryInfo = new Label
             {
                 Location = new Point(16, 98),
                 Width = 380,
@@ -388,7 +388,7 @@ namespace HospitalPayslipSender
                 ForeColor = Color.FromArgb(75, 85, 99),
                 Text = "Disaster Recovery: Export Backup (.zip) to USB/Cloud; Restore onto a NEW computer if this PC fails."
             };
-            grpSecurity.Controls.Add(lblAutoLockInfo);
+            grpSecurity.Controls.Add(lblDisasterRecoveryInfo);
 
             Button btnExportBackup = new Button
             {

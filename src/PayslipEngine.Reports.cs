@@ -283,20 +283,20 @@ namespace HospitalPayslipSender
                     ms.TotalNet += s.TotalNet;
                     ms.SelectedDeductionAmount += s.SelectedDeductionAmount;
 
-                    BranchSalarySummary t;
-                    if (!branches.TryGetValue(s.BranchName, out t))
+                    BranchSalarySummary branchTotal;
+                    if (!branches.TryGetValue(s.BranchName, out branchTotal))
                     {
-                        t = new BranchSalarySummary { BranchName = s.BranchName };
-                        branches[s.BranchName] = t;
+                        branchTotal = new BranchSalarySummary { BranchName = s.BranchName };
+                        branches[s.BranchName] = branchTotal;
                     }
-                    t.StaffCount += s.StaffCount;
-                    t.TotalBasic += s.TotalBasic;
-                    t.TotalGross += s.TotalGross;
-                    t.TotalDeductions += s.TotalDeductions;
-                    t.TotalNet += s.TotalNet;
-                    t.TotalPaid += s.TotalPaid;
-                    t.SelectedDeductionAmount += s.SelectedDeductionAmount;
-                    t.SelectedDeductionCount += s.SelectedDeductionCount;
+                    branchTotal.StaffCount += s.StaffCount;
+                    branchTotal.TotalBasic += s.TotalBasic;
+                    branchTotal.TotalGross += s.TotalGross;
+                    branchTotal.TotalDeductions += s.TotalDeductions;
+                    branchTotal.TotalNet += s.TotalNet;
+                    branchTotal.TotalPaid += s.TotalPaid;
+                    branchTotal.SelectedDeductionAmount += s.SelectedDeductionAmount;
+                    branchTotal.SelectedDeductionCount += s.SelectedDeductionCount;
                 }
             }
 
@@ -321,25 +321,25 @@ namespace HospitalPayslipSender
 
         public static void ExportAnnualReportCsv(AnnualReportSummary report, string path)
         {
-            bool ded = !String.IsNullOrWhiteSpace(report.DeductionFilter);
+            bool byDed = !String.IsNullOrWhiteSpace(report.DeductionFilter);
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(CsvRow("ANNUAL REPORT SUMMARY", report.Year.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine(CsvRow("Branch", String.IsNullOrWhiteSpace(report.BranchFilter) ? "All Branches" : report.BranchFilter));
-            if (ded) sb.AppendLine(CsvRow("Deduction", report.DeductionFilter));
+            if (byDed) sb.AppendLine(CsvRow("Deduction", report.DeductionFilter));
             sb.AppendLine(CsvRow("Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine();
-            sb.AppendLine(CsvRow(ded ? new[] { "Month", "Staff", "Gross", "Deductions", "Net", report.DeductionFilter } : new[] { "Month", "Staff", "Gross", "Deductions", "Net" }));
+            sb.AppendLine(CsvRow(byDed ? new[] { "Month", "Staff", "Gross", "Deductions", "Net", report.DeductionFilter } : new[] { "Month", "Staff", "Gross", "Deductions", "Net" }));
             foreach (AnnualMonthSummary m in report.Months)
             {
-                sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, m.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(m.TotalGross), FmtMoney(m.TotalDeductions), FmtMoney(m.TotalNet))));
+                sb.AppendLine(CsvRow(WithOptional(byDed, FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, m.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(m.TotalGross), FmtMoney(m.TotalDeductions), FmtMoney(m.TotalNet))));
             }
-            sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", FmtMoney(report.TotalGross), FmtMoney(report.TotalDeductions), FmtMoney(report.TotalNet))));
+            sb.AppendLine(CsvRow(WithOptional(byDed, FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", FmtMoney(report.TotalGross), FmtMoney(report.TotalDeductions), FmtMoney(report.TotalNet))));
             sb.AppendLine();
             sb.AppendLine(CsvRow("BRANCH TOTALS"));
-            sb.AppendLine(CsvRow(ded ? new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid", report.DeductionFilter } : new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid" }));
+            sb.AppendLine(CsvRow(byDed ? new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid", report.DeductionFilter } : new[] { "Branch", "Payslips", "Basic", "Gross", "Deductions", "Net", "Paid" }));
             foreach (BranchSalarySummary b in report.Branches)
             {
-                sb.AppendLine(CsvRow(WithOptional(ded, FmtMoney(b.SelectedDeductionAmount), b.BranchName, b.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(b.TotalBasic), FmtMoney(b.TotalGross), FmtMoney(b.TotalDeductions), FmtMoney(b.TotalNet), FmtMoney(b.TotalPaid))));
+                sb.AppendLine(CsvRow(WithOptional(byDed, FmtMoney(b.SelectedDeductionAmount), b.BranchName, b.StaffCount.ToString(CultureInfo.InvariantCulture), FmtMoney(b.TotalBasic), FmtMoney(b.TotalGross), FmtMoney(b.TotalDeductions), FmtMoney(b.TotalNet), FmtMoney(b.TotalPaid))));
             }
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
         }
@@ -352,28 +352,28 @@ namespace HospitalPayslipSender
 
         public static string GenerateAnnualSummaryReportHtml(AppConfig cfg, string logoPath, byte[] makerLogo, AnnualReportSummary report, string date)
         {
-            bool ded = !String.IsNullOrWhiteSpace(report.DeductionFilter);
+            bool byDed = !String.IsNullOrWhiteSpace(report.DeductionFilter);
             StringBuilder sb = new StringBuilder();
             ReportPageStart(sb, cfg, logoPath, "ANNUAL PAYROLL & BRANCH SUMMARY - " + report.Year.ToString(CultureInfo.InvariantCulture));
             ReportMeta(sb, "Year", report.Year.ToString(CultureInfo.InvariantCulture), "Branch", String.IsNullOrWhiteSpace(report.BranchFilter) ? "All Branches" : report.BranchFilter,
-                "Deduction", ded ? report.DeductionFilter : "-", "Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture), "Currency", cfg.GetDisplayCurrency(), "Date", date);
+                "Deduction", byDed ? report.DeductionFilter : "-", "Months Included", report.MonthsIncluded.ToString(CultureInfo.InvariantCulture), "Currency", cfg.GetDisplayCurrency(), "Date", date);
 
             sb.Append("<h2>Month by Month</h2><table><tr><th>Month</th><th class='n'>Staff</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th>");
-            if (ded) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
+            if (byDed) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
             sb.Append("</tr>");
             foreach (AnnualMonthSummary m in report.Months)
             {
-                ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, "#" + m.StaffCount, "#" + FmtMoney(m.TotalGross), "#" + FmtMoney(m.TotalDeductions), "#" + FmtMoney(m.TotalNet)));
+                ReportRow(sb, false, WithOptional(byDed, "#" + FmtMoney(m.SelectedDeductionAmount), m.PeriodLabel, "#" + m.StaffCount, "#" + FmtMoney(m.TotalGross), "#" + FmtMoney(m.TotalDeductions), "#" + FmtMoney(m.TotalNet)));
             }
-            ReportRow(sb, true, WithOptional(ded, "#" + FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", "#" + FmtMoney(report.TotalGross), "#" + FmtMoney(report.TotalDeductions), "#" + FmtMoney(report.TotalNet)));
+            ReportRow(sb, true, WithOptional(byDed, "#" + FmtMoney(report.TotalSelectedDeduction), "TOTAL", "", "#" + FmtMoney(report.TotalGross), "#" + FmtMoney(report.TotalDeductions), "#" + FmtMoney(report.TotalNet)));
             sb.Append("</table>");
 
             sb.Append("<h2>Branch Totals for the Year</h2><table><tr><th>Branch</th><th class='n'>Payslips</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th><th class='n'>Paid</th>");
-            if (ded) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
+            if (byDed) sb.Append("<th class='n'>").Append(H(report.DeductionFilter)).Append("</th>");
             sb.Append("</tr>");
             foreach (BranchSalarySummary b in report.Branches)
             {
-                ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(b.SelectedDeductionAmount), b.BranchName, "#" + b.StaffCount, "#" + FmtMoney(b.TotalBasic), "#" + FmtMoney(b.TotalGross), "#" + FmtMoney(b.TotalDeductions), "#" + FmtMoney(b.TotalNet), "#" + FmtMoney(b.TotalPaid)));
+                ReportRow(sb, false, WithOptional(byDed, "#" + FmtMoney(b.SelectedDeductionAmount), b.BranchName, "#" + b.StaffCount, "#" + FmtMoney(b.TotalBasic), "#" + FmtMoney(b.TotalGross), "#" + FmtMoney(b.TotalDeductions), "#" + FmtMoney(b.TotalNet), "#" + FmtMoney(b.TotalPaid)));
             }
             sb.Append("</table>");
             ReportPageEnd(sb, cfg, makerLogo, date, true);
@@ -389,25 +389,25 @@ namespace HospitalPayslipSender
         {
             string bf = (branchFilter ?? "").Trim();
             string df = (deductionFilter ?? "").Trim();
-            bool ded = df.Length > 0;
+            bool byDed = df.Length > 0;
             List<BranchSalarySummary> sums = JsonStore.ComputeBranchSummariesForBatch(batch, master, cfg, bf, df);
 
             StringBuilder sb = new StringBuilder();
             ReportPageStart(sb, cfg, logoPath, "MONTHLY BRANCH PAYROLL - " + batch.PeriodLabel);
-            ReportMeta(sb, "Period", batch.PeriodLabel, "Branch", bf.Length > 0 ? bf : "All Branches", "Deduction", ded ? df : "-",
+            ReportMeta(sb, "Period", batch.PeriodLabel, "Branch", bf.Length > 0 ? bf : "All Branches", "Deduction", byDed ? df : "-",
                 "Batch", batch.BatchId, "Currency", cfg.GetDisplayCurrency(), "Date", date);
 
             sb.Append("<h2>Branch Totals</h2><table><tr><th>Branch</th><th class='n'>Staff</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th><th class='n'>Paid</th>");
-            if (ded) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
+            if (byDed) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
             sb.Append("</tr>");
             foreach (BranchSalarySummary s in sums)
             {
                 BranchDefinition def = FindBranchByName(cfg, s.BranchName);
                 string name = "<b>" + H(s.BranchName) + "</b>";
                 if (def != null && !String.IsNullOrWhiteSpace(def.Details)) name += "<div class='det'>" + H(def.Details) + "</div>";
-                ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(s.SelectedDeductionAmount), "\u0001" + name, "#" + s.StaffCount, "#" + FmtMoney(s.TotalBasic), "#" + FmtMoney(s.TotalGross), "#" + FmtMoney(s.TotalDeductions), "#" + FmtMoney(s.TotalNet), "#" + FmtMoney(s.TotalPaid)));
+                ReportRow(sb, false, WithOptional(byDed, "#" + FmtMoney(s.SelectedDeductionAmount), "\u0001" + name, "#" + s.StaffCount, "#" + FmtMoney(s.TotalBasic), "#" + FmtMoney(s.TotalGross), "#" + FmtMoney(s.TotalDeductions), "#" + FmtMoney(s.TotalNet), "#" + FmtMoney(s.TotalPaid)));
             }
-            ReportRow(sb, true, WithOptional(ded, "#" + FmtMoney(sums.Sum(x => x.SelectedDeductionAmount)), "TOTAL", "#" + sums.Sum(x => x.StaffCount),
+            ReportRow(sb, true, WithOptional(byDed, "#" + FmtMoney(sums.Sum(x => x.SelectedDeductionAmount)), "TOTAL", "#" + sums.Sum(x => x.StaffCount),
                 "#" + FmtMoney(sums.Sum(x => x.TotalBasic)), "#" + FmtMoney(sums.Sum(x => x.TotalGross)), "#" + FmtMoney(sums.Sum(x => x.TotalDeductions)),
                 "#" + FmtMoney(sums.Sum(x => x.TotalNet)), "#" + FmtMoney(sums.Sum(x => x.TotalPaid))));
             sb.Append("</table>");
@@ -418,17 +418,17 @@ namespace HospitalPayslipSender
                 {
                     sb.Append("<h2>Staff - ").Append(H(s.BranchName)).Append("</h2>");
                     sb.Append("<table><tr><th>No</th><th>Emp No</th><th>Name</th><th>Designation</th><th class='n'>Basic</th><th class='n'>Gross</th><th class='n'>Deductions</th><th class='n'>Net</th>");
-                    if (ded) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
+                    if (byDed) sb.Append("<th class='n'>").Append(H(df)).Append("</th>");
                     sb.Append("</tr>");
                     int n = 0;
                     foreach (BatchSlipEntry e in batch.Entries)
                     {
                         PayslipRecord r = e.Payslip;
                         if (r == null || !String.Equals(JsonStore.ResolveBranchForRecord(r, master, cfg), s.BranchName, StringComparison.OrdinalIgnoreCase)) continue;
-                        decimal amt = ded ? GetRecordDeductionAmount(r, df) : 0m;
-                        if (ded && amt == 0m) continue;
+                        decimal amt = byDed ? GetRecordDeductionAmount(r, df) : 0m;
+                        if (byDed && amt == 0m) continue;
                         n++;
-                        ReportRow(sb, false, WithOptional(ded, "#" + FmtMoney(amt), n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Designation,
+                        ReportRow(sb, false, WithOptional(byDed, "#" + FmtMoney(amt), n.ToString(CultureInfo.InvariantCulture), r.EmpNo, r.Name, r.Designation,
                             "#" + FmtMoney(JsonStore.ExtractBasic(r)), "#" + FmtMoney(r.GrossPay), "#" + FmtMoney(r.TotDeduction), "#" + FmtMoney(r.NetPay)));
                     }
                     sb.Append("</table>");

@@ -205,30 +205,30 @@ namespace HospitalPayslipSender
             const string border = "*------------------------------------*";
             const string rule = "|------------------------------------|";
             string hospital = !String.IsNullOrWhiteSpace(r.Hospital) ? r.Hospital : (cfg != null ? cfg.GetDisplayCompanyName() : "");
-            List<string> o = new List<string>();
-            o.Add(border);
-            o.Add(BoxLine("  " + hospital));
-            o.Add(BoxLine("PAY REPORT FOR MON :   " + r.PayPeriodLabel));
-            o.Add(BoxLine(" Emp No.  :   " + r.EmpNo));
-            o.Add(BoxLine(" " + r.Name));
-            o.Add(BoxLine(" " + r.Designation + "  Site/Sec:   " + r.SiteSec));
-            o.Add(rule);
-            o.Add(BoxLine(" E A R N I N G S"));
-            foreach (MoneyItem m in r.Earnings) o.Add(BoxMoney(m.Label, m.Amount));
-            o.Add(BoxLine(String.Format("SUB TOTAL        : {0,13}", FmtMoney(r.SubTotal))));
-            foreach (MoneyItem m in r.PostSub) o.Add(BoxMoney(m.Label, m.Amount));
-            o.Add(rule);
-            o.Add(BoxLine(String.Format(" GROSS PAY        : {0,12}", FmtMoney(r.GrossPay))));
-            o.Add(rule);
-            o.Add(BoxLine(" D E D U C T I O N S"));
-            foreach (MoneyItem m in r.Deductions) o.Add(BoxMoney(m.Label, m.Amount));
-            o.Add(BoxMoney("TOT.DEDUCTION", r.TotDeduction));
-            foreach (MoneyItem m in r.MemoItems) o.Add(BoxMoney(m.Label, m.Amount));
-            o.Add(rule);
-            o.Add(BoxLine(String.Format(" N E T  P A Y     : {0,12}", FmtMoney(r.NetPay))));
-            o.Add(BoxLine(String.Format(CultureInfo.InvariantCulture, " B/F:{0:0.00} PAID: {1:0.00} C/R:{2:0.00}", r.BroughtForward, r.Paid, r.CarriedForward)));
-            o.Add(border);
-            return String.Join("\r\n", o.ToArray());
+            List<string> lines = new List<string>();
+            lines.Add(border);
+            lines.Add(BoxLine("  " + hospital));
+            lines.Add(BoxLine("PAY REPORT FOR MON :   " + r.PayPeriodLabel));
+            lines.Add(BoxLine(" Emp No.  :   " + r.EmpNo));
+            lines.Add(BoxLine(" " + r.Name));
+            lines.Add(BoxLine(" " + r.Designation + "  Site/Sec:   " + r.SiteSec));
+            lines.Add(rule);
+            lines.Add(BoxLine(" E A R N I N G S"));
+            foreach (MoneyItem m in r.Earnings) lines.Add(BoxMoney(m.Label, m.Amount));
+            lines.Add(BoxLine(String.Format("SUB TOTAL        : {0,13}", FmtMoney(r.SubTotal))));
+            foreach (MoneyItem m in r.PostSub) lines.Add(BoxMoney(m.Label, m.Amount));
+            lines.Add(rule);
+            lines.Add(BoxLine(String.Format(" GROSS PAY        : {0,12}", FmtMoney(r.GrossPay))));
+            lines.Add(rule);
+            lines.Add(BoxLine(" D E D U C T I O N S"));
+            foreach (MoneyItem m in r.Deductions) lines.Add(BoxMoney(m.Label, m.Amount));
+            lines.Add(BoxMoney("TOT.DEDUCTION", r.TotDeduction));
+            foreach (MoneyItem m in r.MemoItems) lines.Add(BoxMoney(m.Label, m.Amount));
+            lines.Add(rule);
+            lines.Add(BoxLine(String.Format(" N E T  P A Y     : {0,12}", FmtMoney(r.NetPay))));
+            lines.Add(BoxLine(String.Format(CultureInfo.InvariantCulture, " B/F:{0:0.00} PAID: {1:0.00} C/R:{2:0.00}", r.BroughtForward, r.Paid, r.CarriedForward)));
+            lines.Add(border);
+            return String.Join("\r\n", lines.ToArray());
         }
 
         private static string BoxLine(string content)
@@ -783,8 +783,8 @@ namespace HospitalPayslipSender
                 if (byDed && amt == 0m) continue;
 
                 count++;
-                decimal b = JsonStore.ExtractBasic(p);
-                basic += b;
+                decimal slipBasic = JsonStore.ExtractBasic(p);
+                basic += slipBasic;
                 gross += p.GrossPay;
                 ded += p.TotDeduction;
                 net += p.NetPay;
@@ -792,7 +792,7 @@ namespace HospitalPayslipSender
                 List<string> notes = new List<string>();
                 if (!String.IsNullOrEmpty(e.LastError)) notes.Add(e.LastError);
                 if (p.Warnings != null) notes.AddRange(p.Warnings);
-                List<string> cells = new List<string> { p.SlipIndex.ToString(CultureInfo.InvariantCulture), p.EmpNo, p.Name, p.Designation, p.SiteSec, branch, e.RecipientEmail, FmtMoney(b), FmtMoney(p.GrossPay), FmtMoney(p.TotDeduction), FmtMoney(p.NetPay) };
+                List<string> cells = new List<string> { p.SlipIndex.ToString(CultureInfo.InvariantCulture), p.EmpNo, p.Name, p.Designation, p.SiteSec, branch, e.RecipientEmail, FmtMoney(slipBasic), FmtMoney(p.GrossPay), FmtMoney(p.TotDeduction), FmtMoney(p.NetPay) };
                 if (byDed) cells.Add(FmtMoney(amt));
                 cells.AddRange(new[] { e.DeliveryStatus, e.LastSentAt, String.Join("; ", notes.ToArray()) });
                 sb.AppendLine(CsvRow(cells.ToArray()));

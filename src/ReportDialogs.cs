@@ -301,13 +301,13 @@ namespace HospitalPayslipSender
             Label lblWho = new Label { Text = contact.EmpNo + " - " + contact.Name, Location = new Point(16, 14), Width = 510, Height = 24, Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 76, 129) };
             Label lblInfo = new Label { Text = JsonStore.ResolveBranchForStaff(contact, _cfg) + "  |  stored payslips: " + stored, Location = new Point(16, 40), Width = 510, ForeColor = Color.FromArgb(75, 85, 99) };
 
-            Label l1 = new Label { Text = "Last months:", Location = new Point(16, 78), Width = 110 };
+            Label lblMonths = new Label { Text = "Last months:", Location = new Point(16, 78), Width = 110 };
             numMonths = new NumericUpDown { Location = new Point(130, 75), Width = 70, Minimum = 1, Maximum = 12, Value = 3 };
-            Label l2 = new Label { Text = "Addressed to:", Location = new Point(16, 112), Width = 110 };
+            Label lblTo = new Label { Text = "Addressed to:", Location = new Point(16, 112), Width = 110 };
             txtTo = new TextBox { Location = new Point(130, 109), Width = 390, Text = "Whom It May Concern" };
-            Label l3 = new Label { Text = "Reference No:", Location = new Point(16, 146), Width = 110 };
+            Label lblRef = new Label { Text = "Reference No:", Location = new Point(16, 146), Width = 110 };
             txtRef = new TextBox { Location = new Point(130, 143), Width = 250, Text = "SAL/" + contact.EmpNo + "/" + DateTime.Now.ToString("yyyyMMdd") };
-            Label l4 = new Label { Text = "Issue date:", Location = new Point(16, 180), Width = 110 };
+            Label lblIssue = new Label { Text = "Issue date:", Location = new Point(16, 180), Width = 110 };
             dtIssue = new DateTimePicker { Location = new Point(130, 177), Width = 140, Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd" };
 
             Button btnGen = new Button { Text = "Generate Certificate (HTML)", Location = new Point(130, 230), Width = 240, Height = 34, BackColor = Color.FromArgb(22, 101, 52), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
@@ -315,7 +315,7 @@ namespace HospitalPayslipSender
             Button btnClose = new Button { Text = "Close", Location = new Point(420, 230), Width = 100, Height = 34, DialogResult = DialogResult.Cancel };
             CancelButton = btnClose;
 
-            Controls.AddRange(new Control[] { lblWho, lblInfo, l1, numMonths, l2, txtTo, l3, txtRef, l4, dtIssue, btnGen, btnClose });
+            Controls.AddRange(new Control[] { lblWho, lblInfo, lblMonths, numMonths, lblTo, txtTo, lblRef, txtRef, lblIssue, dtIssue, btnGen, btnClose });
         }
 
         private void Generate()

@@ -181,13 +181,13 @@ namespace HospitalPayslipSender
                 // This adds employee 9005 to the existing .rpt batch instead of creating a batch,
                 // so that batch grows from 1 to 2 slips.
                 int appendedCount = store.AppendPayslipsToBatch(bWardRpt.BatchId, missing9005File, master, cfg2);
-                BatchFile mergedHq = store.LoadBatch(store.GetBatchPath(bWardRpt.BatchId));
-                Assert(appendedCount == 1 && mergedHq.TotalStaff == 2 && mergedHq.Entries.Exists(e => e.Payslip.EmpNo == "9005"), "AppendPayslipsToBatch failed to merge missing staff slip", failures);
+                BatchFile mergedWardRpt = store.LoadBatch(store.GetBatchPath(bWardRpt.BatchId));
+                Assert(appendedCount == 1 && mergedWardRpt.TotalStaff == 2 && mergedWardRpt.Entries.Exists(e => e.Payslip.EmpNo == "9005"), "AppendPayslipsToBatch failed to merge missing staff slip", failures);
                 // The batch is reloaded from disk afterwards, so the deletion must be saved and
                 // not only applied in memory.
                 bool deletedOK = store.DeletePersonPayslipFromBatch(bWardRpt.BatchId, "9005", -1, master);
-                BatchFile cleanHq = store.LoadBatch(store.GetBatchPath(bWardRpt.BatchId));
-                Assert(deletedOK && cleanHq.TotalStaff == 1 && !cleanHq.Entries.Exists(e => e.Payslip.EmpNo == "9005"), "DeletePersonPayslipFromBatch failed to remove single staff payslip", failures);
+                BatchFile cleanWardRpt = store.LoadBatch(store.GetBatchPath(bWardRpt.BatchId));
+                Assert(deletedOK && cleanWardRpt.TotalStaff == 1 && !cleanWardRpt.Entries.Exists(e => e.Payslip.EmpNo == "9005"), "DeletePersonPayslipFromBatch failed to remove single staff payslip", failures);
 
                 // 2c) INDEPENDENT JSON-ONLY BATCH HISTORY VERIFICATION
                 List<BatchFile> allBatches = store.LoadAllBatches();
@@ -403,9 +403,9 @@ namespace HospitalPayslipSender
                 // A passphrase makes the backup carry sender passwords in a form that another
                 // machine can read. The manifest must report this.
                 store.CreateBackupZip(cfgMulti, backupPortableZip, "Move#PC2026");
-                bool verOK;
-                BackupManifest portManifest = JsonStore.InspectBackupZip(backupPortableZip, out verOK);
-                Assert(verOK && portManifest.HasPortableSecrets && portManifest.BatchCount >= 2 && portManifest.SenderAccountCount == 2, "InspectBackupZip portable manifest mismatch", failures);
+                bool requiresPassphrase;
+                BackupManifest portManifest = JsonStore.InspectBackupZip(backupPortableZip, out requiresPassphrase);
+                Assert(requiresPassphrase && portManifest.HasPortableSecrets && portManifest.BatchCount >= 2 && portManifest.SenderAccountCount == 2, "InspectBackupZip portable manifest mismatch", failures);
 
                 string restoreTargetDir = Path.Combine(tempDir, "NewPC_WithPass");
                 JsonStore storeNewPc = new JsonStore(restoreTargetDir);
@@ -431,9 +431,9 @@ namespace HospitalPayslipSender
                 JsonStore storeNoPass = new JsonStore(restoreNoPassDir);
                 // Without a passphrase, both sender passwords must be cleared (count 2) while
                 // every batch is still restored.
-                storeNoPass.RestoreBackupZip(backupPlainZip, null, true, out int kNo, out int cNo);
+                storeNoPass.RestoreBackupZip(backupPlainZip, null, true, out int keyedNoPass, out int clearedNoPass);
                 AppConfig cfgNoPass = storeNoPass.LoadConfig();
-                Assert(kNo == 0 && cNo == 2 && cfgNoPass.SenderAccounts[0].EncryptedPassword == "" && storeNoPass.LoadAllBatches().Count == store.LoadAllBatches().Count, "New-PC restore without passphrase did not safely clear unreadable DPAPI passwords while preserving batches", failures);
+                Assert(keyedNoPass == 0 && clearedNoPass == 2 && cfgNoPass.SenderAccounts[0].EncryptedPassword == "" && storeNoPass.LoadAllBatches().Count == store.LoadAllBatches().Count, "New-PC restore without passphrase did not safely clear unreadable DPAPI passwords while preserving batches", failures);
 
                 // ============ === REGIONAL BRANCH DEFINITIONS (NAME + DETAILS) === ============
                 BranchDefinition defOpd = new BranchDefinition { Code = "BR-01", Name = "Out Patient Department (OPD)", Details = "Ground Floor Block A | In-Charge: Dr. Example | Ext: 204", SiteSecCode = "HQ-FIN" };
@@ -448,19 +448,19 @@ namespace HospitalPayslipSender
                 List<DeductionScheduleSummary> schedAll = PayslipEngine.BuildDeductionSchedules(reimported, master, "", cfgBr);
                 // This is the branch resolved for the first October entry. Filtering on it must
                 // keep at least one schedule.
-                string acmeResolvedBranch = JsonStore.ResolveBranchForRecord(reimported.Entries[0].Payslip, master, cfgBr);
-                List<DeductionScheduleSummary> schedFiltered = PayslipEngine.BuildDeductionSchedules(reimported, master, acmeResolvedBranch, cfgBr);
+                string octoberBranch = JsonStore.ResolveBranchForRecord(reimported.Entries[0].Payslip, master, cfgBr);
+                List<DeductionScheduleSummary> schedFiltered = PayslipEngine.BuildDeductionSchedules(reimported, master, octoberBranch, cfgBr);
                 // An unknown branch must give no schedules rather than fall back to all of them.
                 List<DeductionScheduleSummary> schedNonExist = PayslipEngine.BuildDeductionSchedules(reimported, master, "NON_EXISTENT_BRANCH_XYZ", cfgBr);
                 Assert(schedAll.Count > 0 && schedFiltered.Count > 0 && schedNonExist.Count == 0, "Branch-filtered BuildDeductionSchedules failed", failures);
 
                 // Test Rename branch propagates to staff_master
-                Dictionary<string, StaffContact> dirRe = store.LoadStaffMaster();
-                string oldBr = dirRe["ST-10"].Branch;
+                Dictionary<string, StaffContact> renameMaster = store.LoadStaffMaster();
+                string oldBranch = renameMaster["ST-10"].Branch;
                 // Returns how many profiles changed. Only ST-10 carries the old branch here, so
                 // the count is 1.
-                int updRe = JsonStore.RenameBranchInMaster(dirRe, oldBr, "Finance HQ Renamed");
-                Assert(updRe == 1 && dirRe["ST-10"].Branch == "Finance HQ Renamed", "RenameBranchInMaster failed", failures);
+                int renamedCount = JsonStore.RenameBranchInMaster(renameMaster, oldBranch, "Finance HQ Renamed");
+                Assert(renamedCount == 1 && renameMaster["ST-10"].Branch == "Finance HQ Renamed", "RenameBranchInMaster failed", failures);
 
                 // ============ === ANNUAL & DETAILED MONTHLY BRANCH REPORTS (HTML/PDF) === ============
                 List<BatchFile> annualBatches = new List<BatchFile> { prevMonth, reimported };
@@ -472,15 +472,15 @@ namespace HospitalPayslipSender
                 Assert(annReport.MonthsIncluded == 2 && annReport.Months[0].MonthOrder == 10 && annReport.Months[1].MonthOrder == 11 && annReport.TotalNet == reimported.TotalNet + expectedAnnualNet, "BuildAnnualReportSummary 2026 chronological aggregation mismatch", failures);
                 
                 // Branch-specific annual summary
-                AnnualReportSummary annReportBranch = PayslipEngine.BuildAnnualReportSummary(annualBatches, master, cfgBr, 2026, acmeResolvedBranch, "");
-                Assert(annReportBranch.MonthsIncluded >= 1 && annReportBranch.Branches.Count == 1 && annReportBranch.Branches[0].BranchName == acmeResolvedBranch, "Branch-filtered BuildAnnualReportSummary failed", failures);
+                AnnualReportSummary annReportBranch = PayslipEngine.BuildAnnualReportSummary(annualBatches, master, cfgBr, 2026, octoberBranch, "");
+                Assert(annReportBranch.MonthsIncluded >= 1 && annReportBranch.Branches.Count == 1 && annReportBranch.Branches[0].BranchName == octoberBranch, "Branch-filtered BuildAnnualReportSummary failed", failures);
                 
                 // Export & Generate Printable HTML Reports
                 string monthlyHtmlAcme = PayslipEngine.GenerateMonthlyBranchReportHtml(cfgBr, "", null, acmeBatch, finalMaster, "", "", true, "2026-11-11");
                 // The branch details are added to cfgMulti, and only the report built from
                 // cfgMulti is expected to show them.
-                cfgMulti.Branches.Add(new BranchDefinition { Code = "B9", Name = acmeResolvedBranch, Details = "Main Clinical Wing | Ext 101" });
-                string monthlyHtmlBr = PayslipEngine.GenerateMonthlyBranchReportHtml(cfgMulti, "", null, reimported, master, acmeResolvedBranch, "", false, "2026-11-11");
+                cfgMulti.Branches.Add(new BranchDefinition { Code = "B9", Name = octoberBranch, Details = "Main Clinical Wing | Ext 101" });
+                string monthlyHtmlBr = PayslipEngine.GenerateMonthlyBranchReportHtml(cfgMulti, "", null, reimported, master, octoberBranch, "", false, "2026-11-11");
                 string annualHtmlStr = PayslipEngine.GenerateAnnualSummaryReportHtml(cfgMulti, "", null, annReport, "2026-11-11");
                 // The annual title may be written HTML-escaped or raw, and either form is
                 // accepted.
