@@ -136,8 +136,7 @@ namespace HospitalPayslipSender
 
         public static string SerializePretty<T>(T obj)
         {
-            string compact = CreateSerializer().Serialize(obj);
-            return PrettyPrintJson(compact);
+            return PrettyPrintJson(CreateSerializer().Serialize(obj));
         }
 
         public static T Deserialize<T>(string json) where T : new()
@@ -737,12 +736,12 @@ namespace HospitalPayslipSender
                     AddFileToZip(z, contactsCsv, "staff_contacts.csv");
                 }
 
-                AddTextEntryToZip(z, "backup_manifest.json", JsonStore.SerializePretty(manifest));
+                AddTextEntryToZip(z, "backup_manifest.json", SerializePretty(manifest));
 
                 if (manifest.HasPortableSecrets)
                 {
-                    PortableSecretsEnvelope env = EncryptPortableSecrets(JsonStore.SerializePretty(secretEntries), transferPassphrase);
-                    AddTextEntryToZip(z, "transfer_secrets.json", JsonStore.SerializePretty(env));
+                    PortableSecretsEnvelope env = EncryptPortableSecrets(SerializePretty(secretEntries), transferPassphrase);
+                    AddTextEntryToZip(z, "transfer_secrets.json", SerializePretty(env));
                 }
             }
             return zipPath;
@@ -916,8 +915,7 @@ namespace HospitalPayslipSender
                 {
                     if (!String.IsNullOrEmpty(local.EncryptedPassword))
                     {
-                        string chk;
-                        if (simulateDifferentPcDpapi || !TryUnprotectSecret(local.EncryptedPassword, out chk))
+                        if (simulateDifferentPcDpapi || !TryUnprotectSecret(local.EncryptedPassword, out _))
                         {
                             local.EncryptedPassword = "";
                             local.LastConnectionVerified = false;
@@ -928,8 +926,7 @@ namespace HospitalPayslipSender
                 }
                 if (!String.IsNullOrEmpty(cfg.EncryptedPassword))
                 {
-                    string chk;
-                    if (simulateDifferentPcDpapi || !TryUnprotectSecret(cfg.EncryptedPassword, out chk))
+                    if (simulateDifferentPcDpapi || !TryUnprotectSecret(cfg.EncryptedPassword, out _))
                     {
                         cfg.EncryptedPassword = "";
                         cfg.LastConnectionVerified = false;
@@ -1543,10 +1540,10 @@ namespace HospitalPayslipSender
         public static string MakeBatchId(string periodLabel, string sourceFileName)
         {
             string per = (periodLabel ?? "").Trim().ToUpperInvariant();
-            string safePer = System.Text.RegularExpressions.Regex.Replace(per, @"[^A-Z0-9]+", "_").Trim('_');
+            string safePer = Regex.Replace(per, @"[^A-Z0-9]+", "_").Trim('_');
             
             string file = Path.GetFileNameWithoutExtension(sourceFileName ?? "").Trim().ToUpperInvariant();
-            string safeFile = System.Text.RegularExpressions.Regex.Replace(file, @"[^A-Z0-9]+", "_").Trim('_');
+            string safeFile = Regex.Replace(file, @"[^A-Z0-9]+", "_").Trim('_');
 
             string combined;
             if (safePer.Length > 0 && safeFile.Length > 0)
@@ -1725,8 +1722,7 @@ namespace HospitalPayslipSender
             if (!File.Exists(this.LastUploadSnapshotPath)) return null;
             try
             {
-                string json = File.ReadAllText(this.LastUploadSnapshotPath, Encoding.UTF8);
-                return Deserialize<UploadSnapshot>(json);
+                return Deserialize<UploadSnapshot>(File.ReadAllText(this.LastUploadSnapshotPath, Encoding.UTF8));
             }
             catch
             {
@@ -1838,8 +1834,7 @@ namespace HospitalPayslipSender
         public BatchFile FindBatchByPeriod(string period)
         {
             if (String.IsNullOrWhiteSpace(period)) return null;
-            List<BatchFile> all = LoadAllBatches();
-            return all.Find(b => String.Equals((b.PeriodLabel ?? "").Trim(), period.Trim(), StringComparison.OrdinalIgnoreCase));
+            return LoadAllBatches().Find(b => String.Equals((b.PeriodLabel ?? "").Trim(), period.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         public bool DeletePersonPayslipFromBatch(string batchId, string empNo, int slipIndex, Dictionary<string, StaffContact> master)
@@ -2084,8 +2079,7 @@ namespace HospitalPayslipSender
 
         public BatchFile LoadBatch(string jsonPath)
         {
-            string json = File.ReadAllText(jsonPath, Encoding.UTF8);
-            return Deserialize<BatchFile>(json);
+            return Deserialize<BatchFile>(File.ReadAllText(jsonPath, Encoding.UTF8));
         }
 
         public List<string> ListBatchFiles()

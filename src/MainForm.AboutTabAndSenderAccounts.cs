@@ -88,7 +88,6 @@ namespace HospitalPayslipSender
 
             string name = _config.GetDisplayCompanyName();
             string dept = _config.GetDisplayDepartment();
-            _config.GetDisplayCurrency();
             Text = name + " - Payslip Email & Staff Archive System (FENDEVEL)";
 
             if (lblHeaderTitle != null)
@@ -444,10 +443,9 @@ namespace HospitalPayslipSender
         private void RefreshUndoButtonState()
         {
             if (btnUndoUpload == null) return;
-            UploadSnapshot snap = _store.GetPendingUndoSnapshot();
             // Undo is available only while the store holds a pending snapshot. Delete needs a
             // current batch.
-            btnUndoUpload.Enabled = snap != null;
+            btnUndoUpload.Enabled = _store.GetPendingUndoSnapshot() != null;
             btnDeleteBatch.Enabled = _currentBatch != null;
         }
     }

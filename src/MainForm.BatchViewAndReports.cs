@@ -322,9 +322,7 @@ namespace HospitalPayslipSender
             cmbLocationFilter.Items.Add("All Branches");
             if (_currentBatch != null && _currentBatch.Entries != null)
             {
-                var branchList = JsonStore.GetAllKnownBranchNames(_config, _master, _currentBatch);
-
-                foreach (string loc in branchList) cmbLocationFilter.Items.Add(loc);
+                foreach (string loc in JsonStore.GetAllKnownBranchNames(_config, _master, _currentBatch)) cmbLocationFilter.Items.Add(loc);
             }
             
             int targetIdx = !string.IsNullOrEmpty(prevLoc) ? cmbLocationFilter.Items.IndexOf(prevLoc) : -1;

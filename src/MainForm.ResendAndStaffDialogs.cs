@@ -133,8 +133,7 @@ namespace HospitalPayslipSender
                     hr.Entry.LastSentAt = ts;
                     hr.Entry.LastSubject = subject;
                     hr.Entry.LastError = "";
-                    DeliveryAttempt att = new DeliveryAttempt{Timestamp = ts, RecipientEmail = newRecipient, Subject = subject, Status = "Sent", SenderAccount = senderLabel, Details = "Resent via " + senderLabel};
-                    hr.Entry.History.Add(att);
+                    hr.Entry.History.Add(new DeliveryAttempt{Timestamp = ts, RecipientEmail = newRecipient, Subject = subject, Status = "Sent", SenderAccount = senderLabel, Details = "Resent via " + senderLabel});
                     _store.SaveBatch(hr.Batch);
 
                     // Saves the config so the updated SentTodayCount and SentTodayDate of the
@@ -337,8 +336,7 @@ namespace HospitalPayslipSender
                     {
                         // Only Branches is copied from the reloaded config, so other settings held
                         // in _cfg are left untouched.
-                        AppConfig fresh = _store.LoadConfig();
-                        _cfg.Branches = fresh.Branches;
+                        _cfg.Branches = _store.LoadConfig().Branches;
                         PopulateBranchCombo(!string.IsNullOrWhiteSpace(mgrDlg.LastEditedBranchName) ? mgrDlg.LastEditedBranchName : currentSelection);
                     }
                 }

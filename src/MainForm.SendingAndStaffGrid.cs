@@ -422,7 +422,7 @@ namespace HospitalPayslipSender {
             _emailWorker.ProgressChanged += (s, e) => {
                 // The value is clamped because the last report passes queue.Count, which equals
                 // Maximum.
-                progressBar.Value = Math.Min(progressBar.Maximum, (int)e.ProgressPercentage);
+                progressBar.Value = Math.Min(progressBar.Maximum, e.ProgressPercentage);
                 lblProgress.Text = e.UserState as string ?? "";
             };
 
@@ -510,8 +510,7 @@ namespace HospitalPayslipSender {
                 _store.SaveStaffMaster(_master);
 
                 // The contacts CSV next to the executable is rewritten on every confirmed edit.
-                string csvPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staff_contacts.csv");
-                PayslipEngine.ExportMasterToCsv(_master, csvPath);
+                PayslipEngine.ExportMasterToCsv(_master, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staff_contacts.csv"));
 
                 // Update batch entry immediately in-memory and on disk
                 entry.RecipientEmail = staff.Email;
@@ -677,9 +676,7 @@ namespace HospitalPayslipSender {
                     // An empty result keeps "?".
                     string[] parts = n.Split(new[] { ' ', '.' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length >= 2) {
-                        char ch1 = parts[0][0];
-                        char ch2 = parts[1][0];
-                        initials = (ch1.ToString() + ch2.ToString()).ToUpperInvariant();
+                        initials = (parts[0][0].ToString() + parts[1][0].ToString()).ToUpperInvariant();
                     }
                     else if (parts.Length == 1) {
                         initials = parts[0][0].ToString().ToUpperInvariant();

@@ -27,7 +27,7 @@ namespace HospitalPayslipSender
             // would raise SelectedIndexChanged and call RefreshStaffGrid while gridStaff is still
             // unassigned.
             cmbStaffBranch.SelectedIndex = 0;
-            cmbStaffBranch.SelectedIndexChanged += new EventHandler((s, e) => RefreshStaffGrid());
+            cmbStaffBranch.SelectedIndexChanged += (s, e) => RefreshStaffGrid();
 
             Label lblFilter = new Label { Text = "Filter:", Location = new Point(252, 12), Width = 44 };
             cmbStaffFilter = new ComboBox { Location = new Point(298, 9), Width = 145, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -35,7 +35,7 @@ namespace HospitalPayslipSender
             // Set before subscribing for the same reason as the branch combo: building the tab
             // must not trigger a refresh.
             cmbStaffFilter.SelectedIndex = 0;
-            cmbStaffFilter.SelectedIndexChanged += new EventHandler((s, e) => RefreshStaffGrid());
+            cmbStaffFilter.SelectedIndexChanged += (s, e) => RefreshStaffGrid();
 
             Label lblSearch = new Label { Text = "Search (Emp No / Name / NIC):", Location = new Point(454, 12), Width = 195 };
             // Only the search box stretches with the toolbar. Everything else is placed at fixed
@@ -43,27 +43,27 @@ namespace HospitalPayslipSender
             // windows clip the right end.
             txtStaffSearch = new TextBox { Location = new Point(652, 9), Width = 560, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             // Refreshes on every keystroke, applying the branch and filter choices as well.
-            txtStaffSearch.TextChanged += new EventHandler((s, e) => RefreshStaffGrid());
+            txtStaffSearch.TextChanged += (s, e) => RefreshStaffGrid();
 
             Button btnAdd = new Button { Text = "+ Add Staff", Location = new Point(10, 44), Width = 96, Height = 30 };
-            btnAdd.Click += new EventHandler((s, e) => AddOrEditStaff(true));
+            btnAdd.Click += (s, e) => AddOrEditStaff(true);
             Button btnEdit = new Button { Text = "Edit Profile", Location = new Point(112, 44), Width = 96, Height = 30 };
-            btnEdit.Click += new EventHandler((s, e) => AddOrEditStaff(false));
+            btnEdit.Click += (s, e) => AddOrEditStaff(false);
             // The staff grid is MultiSelect, so several rows can be selected for this bulk action.
             Button btnAssign = new Button { Text = "Assign Branch (Sel)", Location = new Point(214, 44), Width = 148, Height = 30 };
-            btnAssign.Click += new EventHandler((s, e) => BulkAssignBranch());
+            btnAssign.Click += (s, e) => BulkAssignBranch();
             Button btnBranchManager = new Button { Text = "Manage Branches", Location = new Point(368, 44), Width = 138, Height = 30, BackColor = Color.FromArgb(180, 83, 9), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-            btnBranchManager.Click += new EventHandler((s, e) => OpenBranchManagerAction());
+            btnBranchManager.Click += (s, e) => OpenBranchManagerAction();
             Button btnBranchSummary = new Button { Text = "Branch Summary", Location = new Point(512, 44), Width = 128, Height = 30, BackColor = Color.FromArgb(15, 76, 129), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-            btnBranchSummary.Click += new EventHandler((s, e) => ShowBranchSummaryDialog());
+            btnBranchSummary.Click += (s, e) => ShowBranchSummaryDialog();
             Button btnBranchReports = new Button { Text = "Monthly / Annual Reports", Location = new Point(646, 44), Width = 184, Height = 30, BackColor = Color.FromArgb(15, 118, 110), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-            btnBranchReports.Click += new EventHandler((s, e) => ShowBranchReportsDialog());
+            btnBranchReports.Click += (s, e) => ShowBranchReportsDialog();
             Button btnImport = new Button { Text = "Import CSV / Excel", Location = new Point(836, 44), Width = 132, Height = 30 };
-            btnImport.Click += new EventHandler((s, e) => ImportContactsFile());
+            btnImport.Click += (s, e) => ImportContactsFile();
             Button btnExport = new Button { Text = "Export CSV", Location = new Point(974, 44), Width = 102, Height = 30 };
-            btnExport.Click += new EventHandler((s, e) => ExportStaffCsv());
+            btnExport.Click += (s, e) => ExportStaffCsv();
             Button btnOpenMaster = new Button { Text = "Open staff_master.json", Location = new Point(1082, 44), Width = 134, Height = 30 };
-            btnOpenMaster.Click += new EventHandler((s, e) => OpenFileIfExists(_store.StaffMasterPath));
+            btnOpenMaster.Click += (s, e) => OpenFileIfExists(_store.StaffMasterPath);
 
             toolbar.Controls.AddRange(new Control[] { lblBranch, cmbStaffBranch, lblFilter, cmbStaffFilter, lblSearch, txtStaffSearch, btnAdd, btnEdit, btnAssign, btnBranchManager, btnBranchSummary, btnBranchReports, btnImport, btnExport, btnOpenMaster });
 
@@ -101,10 +101,10 @@ namespace HospitalPayslipSender
             gridStaff.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Photo", FillWeight = 42 });
             // SelectionChanged is also raised when the grid is cleared or refilled in code. The
             // profile update must therefore cope with no selected row.
-            gridStaff.SelectionChanged += new EventHandler((s, e) => UpdateSelectedStaffProfile());
+            gridStaff.SelectionChanged += (s, e) => UpdateSelectedStaffProfile();
             // The event argument is ignored, so double-clicking a column header also opens the
             // editor for the current selection.
-            gridStaff.CellDoubleClick += new DataGridViewCellEventHandler((s, e) => AddOrEditStaff(false));
+            gridStaff.CellDoubleClick += (s, e) => AddOrEditStaff(false);
             split.Panel1.Controls.Add(gridStaff);
 
             // Right Pane Top: Details Card Panel
@@ -116,22 +116,22 @@ namespace HospitalPayslipSender
             // px) fit inside the 186 px card.
             picStaffAvatar = new PictureBox { Location = new Point(12, 12), Width = 112, Height = 112, SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
             Button btnUpload = new Button { Text = "Upload Photo", Location = new Point(12, 128), Width = 112, Height = 26 };
-            btnUpload.Click += new EventHandler((s, e) => UploadSelectedStaffPhoto());
+            btnUpload.Click += (s, e) => UploadSelectedStaffPhoto();
             Button btnRemove = new Button { Text = "Remove Photo", Location = new Point(12, 156), Width = 112, Height = 24 };
-            btnRemove.Click += new EventHandler((s, e) => RemoveSelectedStaffPhoto());
+            btnRemove.Click += (s, e) => RemoveSelectedStaffPhoto();
 
             lblProfTitle = new Label { Location = new Point(136, 10), Width = 500, Height = 24, Font = new Font("Segoe UI", 11F, FontStyle.Bold), ForeColor = Color.FromArgb(15, 76, 129), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             lblProfMeta = new Label { Location = new Point(136, 36), Width = 500, Height = 76, Font = new Font("Segoe UI", 9F), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             lblProfSalary = new Label { Location = new Point(136, 114), Width = 500, Height = 24, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), ForeColor = Color.FromArgb(22, 101, 52), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
 
             Button btnEditProfile = new Button { Text = "Edit Profile", Location = new Point(136, 144), Width = 100, Height = 32 };
-            btnEditProfile.Click += new EventHandler((s, e) => AddOrEditStaff(false));
+            btnEditProfile.Click += (s, e) => AddOrEditStaff(false);
             Button btnStatement = new Button { Text = "All-Months CSV", Location = new Point(242, 144), Width = 118, Height = 32 };
-            btnStatement.Click += new EventHandler((s, e) => ExportSelectedStaffStatement());
+            btnStatement.Click += (s, e) => ExportSelectedStaffStatement();
             Button btnPrintMonth = new Button { Text = "Print Month Slip", Location = new Point(366, 144), Width = 122, Height = 32, BackColor = Color.FromArgb(15, 76, 129), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
-            btnPrintMonth.Click += new EventHandler((s, e) => ViewPrintSelectedMonthHtml());
+            btnPrintMonth.Click += (s, e) => ViewPrintSelectedMonthHtml();
             Button btnOfficialCert = new Button { Text = "Official Salary Certificate", Location = new Point(494, 144), Width = 185, Height = 32, BackColor = Color.FromArgb(22, 101, 52), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
-            btnOfficialCert.Click += new EventHandler((s, e) => ShowSalaryCertificateDialog());
+            btnOfficialCert.Click += (s, e) => ShowSalaryCertificateDialog();
 
             pDetails.Controls.AddRange(new Control[] { picStaffAvatar, btnUpload, btnRemove, lblProfTitle, lblProfMeta, lblProfSalary, btnEditProfile, btnStatement, btnPrintMonth, btnOfficialCert });
 
@@ -152,11 +152,11 @@ namespace HospitalPayslipSender
             // The header buttons are anchored right so they stay at the pane's right edge as the
             // splitter moves. At their design positions they end at 670 + 145 = 815 px.
             Button btnStaffWhatsApp = new Button { Text = "Send via WhatsApp", Location = new Point(340, 3), Width = 145, Height = 26, BackColor = Color.FromArgb(22, 101, 52), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            btnStaffWhatsApp.Click += new EventHandler((s, e) => SendSelectedStaffProfileWhatsApp());
+            btnStaffWhatsApp.Click += (s, e) => SendSelectedStaffProfileWhatsApp();
             Button btnStaffResend = new Button { Text = "Resend Selected Month", Location = new Point(490, 3), Width = 175, Height = 26, BackColor = Color.FromArgb(29, 78, 216), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            btnStaffResend.Click += new EventHandler((s, e) => ResendStaffMonthPayslip());
+            btnStaffResend.Click += (s, e) => ResendStaffMonthPayslip();
             Button btnStaffDeleteMonth = new Button { Text = "Delete Month Slip", Location = new Point(670, 3), Width = 145, Height = 26, BackColor = Color.FromArgb(185, 28, 28), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            btnStaffDeleteMonth.Click += new EventHandler((s, e) => DeleteSelectedStaffMonthPayslip());
+            btnStaffDeleteMonth.Click += (s, e) => DeleteSelectedStaffMonthPayslip();
             pSummaryHeader.Controls.AddRange(new Control[] { lblStaffCareerSummary, btnStaffWhatsApp, btnStaffResend, btnStaffDeleteMonth });
 
             // Single selection keeps resend, WhatsApp, print and delete tied to exactly one month
@@ -186,17 +186,17 @@ namespace HospitalPayslipSender
             gridStaffMonths.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Email Status", FillWeight = 70 });
             // Also raised on programmatic refills, so the month preview can run with no row
             // selected.
-            gridStaffMonths.SelectionChanged += new EventHandler((s, e) => UpdateStaffMonthPreview());
+            gridStaffMonths.SelectionChanged += (s, e) => UpdateStaffMonthPreview();
 
             // Row-level context menu (right-click on any month row)
             var monthRowMenu = new ContextMenuStrip();
             // Right-clicking a DataGridView row does not change the selection. All these items act
             // on the currently selected month row, not necessarily the row under the cursor.
-            monthRowMenu.Items.Add("Resend Selected Month Email", null, new EventHandler((s, e) => ResendStaffMonthPayslip()));
-            monthRowMenu.Items.Add("Send via WhatsApp", null, new EventHandler((s, e) => SendSelectedStaffProfileWhatsApp()));
-            monthRowMenu.Items.Add("Print Month Slip", null, new EventHandler((s, e) => ViewPrintSelectedMonthHtml()));
+            monthRowMenu.Items.Add("Resend Selected Month Email", null, (s, e) => ResendStaffMonthPayslip());
+            monthRowMenu.Items.Add("Send via WhatsApp", null, (s, e) => SendSelectedStaffProfileWhatsApp());
+            monthRowMenu.Items.Add("Print Month Slip", null, (s, e) => ViewPrintSelectedMonthHtml());
             monthRowMenu.Items.Add(new ToolStripSeparator());
-            var deleteItem = new ToolStripMenuItem("Delete Selected Month Payslip...", null, new EventHandler((s, e) => DeleteSelectedStaffMonthPayslip()));
+            var deleteItem = new ToolStripMenuItem("Delete Selected Month Payslip...", null, (s, e) => DeleteSelectedStaffMonthPayslip());
             // Same red as the Delete Month Slip button, so both delete entry points look alike.
             deleteItem.ForeColor = Color.FromArgb(185, 28, 28);
             monthRowMenu.Items.Add(deleteItem);
@@ -234,18 +234,18 @@ namespace HospitalPayslipSender
             cmbHistBatch = new ComboBox { Location = new Point(112, 12), Width = 230, DropDownStyle = ComboBoxStyle.DropDownList };
             // Any change of batch re-runs the history filter together with the current search
             // text.
-            cmbHistBatch.SelectedIndexChanged += new EventHandler((s, e) => ApplyHistoryFilter());
+            cmbHistBatch.SelectedIndexChanged += (s, e) => ApplyHistoryFilter();
 
             Label lblSearch = new Label { Text = "Recheck Staff (Emp No / Name):", Location = new Point(358, 16), Width = 205 };
             txtHistSearch = new TextBox { Location = new Point(566, 12), Width = 260 };
             // Filters on every keystroke, combined with the selected batch.
-            txtHistSearch.TextChanged += new EventHandler((s, e) => ApplyHistoryFilter());
+            txtHistSearch.TextChanged += (s, e) => ApplyHistoryFilter();
 
             Button btnResend = new Button { Text = "Resend Selected Past Payslip", Location = new Point(844, 10), Width = 225, Height = 30, BackColor = Color.FromArgb(29, 78, 216), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
-            btnResend.Click += new EventHandler((s, e) => ResendPastPayslip());
+            btnResend.Click += (s, e) => ResendPastPayslip();
 
             Button btnRefresh = new Button { Text = "Refresh", Location = new Point(1078, 10), Width = 90, Height = 30 };
-            btnRefresh.Click += new EventHandler((s, e) => RefreshHistoryTab());
+            btnRefresh.Click += (s, e) => RefreshHistoryTab();
 
             toolbar.Controls.AddRange(new Control[] { lblBatch, cmbHistBatch, lblSearch, txtHistSearch, btnResend, btnRefresh });
 
@@ -277,7 +277,7 @@ namespace HospitalPayslipSender
             gridHistory.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Sent Time", FillWeight = 95 });
             // Also raised whenever the history rows are replaced, so the preview can run with
             // nothing selected.
-            gridHistory.SelectionChanged += new EventHandler((s, e) => UpdateHistoryPreview());
+            gridHistory.SelectionChanged += (s, e) => UpdateHistoryPreview();
             split.Panel1.Controls.Add(gridHistory);
 
             TabControl tcHist = new TabControl { Dock = DockStyle.Fill };

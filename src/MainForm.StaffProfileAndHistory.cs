@@ -382,8 +382,7 @@ namespace HospitalPayslipSender
                                    (e.RecipientEmail ?? "").ToLowerInvariant().Contains(q);
                         if (!hit) continue;
                     }
-                    var hr = new HistRow { Batch = b, Entry = e };
-                    _filteredHistRows.Add(hr);
+                    _filteredHistRows.Add(new HistRow { Batch = b, Entry = e });
                     // Same lockstep rule as the staff months grid: gridHistory row i is
                     // _filteredHistRows[i], and both are cleared together before rebuilding.
                     gridHistory.Rows.Add(
@@ -443,8 +442,7 @@ namespace HospitalPayslipSender
             int hIdx = gridHistory.SelectedRows[0].Index;
             if (hIdx < 0 || hIdx >= _filteredHistRows.Count) return;
 
-            var hr = _filteredHistRows[hIdx];
-            ExecuteResendSingleHistRow(hr);
+            ExecuteResendSingleHistRow(_filteredHistRows[hIdx]);
             // Rebuilding the list refreshes status and last-sent columns but drops the current
             // selection.
             ApplyHistoryFilter();

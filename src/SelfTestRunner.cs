@@ -65,8 +65,7 @@ namespace HospitalPayslipSender
                         System.Text.StringBuilder sb = new System.Text.StringBuilder();
                         foreach (BatchSlipEntry e in expectedBatch.Entries)
                         {
-                            string resynth = PayslipEngine.ReconstructBoxedSlipText(e.Payslip, cfg2);
-                            sb.AppendLine(resynth);
+                            sb.AppendLine(PayslipEngine.ReconstructBoxedSlipText(e.Payslip, cfg2));
                         }
                         // UTF-8 without a byte-order mark, as for every text file this test
                         // writes.

@@ -172,8 +172,7 @@ namespace HospitalPayslipSender
                 decimal.TryParse(cmbPct.SelectedItem.ToString().Replace("%", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out thrPct);
             }
 
-            BatchFile prevB = GetSelectedPrevBatch();
-            _allRows = PayslipEngine.BuildVarianceAndAuditReport(_currBatch, prevB, _master, thrPct, _cfg);
+            _allRows = PayslipEngine.BuildVarianceAndAuditReport(_currBatch, GetSelectedPrevBatch(), _master, thrPct, _cfg);
 
             // Preserve selected branch if possible
             string preservedBranch = (cmbBranch.SelectedIndex > 0) ? cmbBranch.SelectedItem.ToString() : "";
