@@ -10,7 +10,7 @@ namespace HospitalPayslipSender
 {
     public sealed partial class MainForm
     {
-        // --- 12. TOP BAR & BRANCH MANAGEMENT ACTIONS ---
+        // --- TOP BAR & BRANCH MANAGEMENT ACTIONS ---
 
         private void ImportRestoreBackupAction()
         {
@@ -258,7 +258,7 @@ namespace HospitalPayslipSender
             }
         }
 
-        // --- 13. TAB 1 - MONTHLY BATCH UPLOAD & DELIVERY ---
+        // --- TAB 1 - MONTHLY BATCH UPLOAD & DELIVERY ---
 
         private void RefreshBatchDropdown(string selectBatchId)
         {
